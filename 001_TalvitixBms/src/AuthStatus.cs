@@ -1,0 +1,7 @@
+using System;
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>Anmeldezustand.</summary>
+public sealed record AuthStatus(bool Fresh, DateTime? At, AuthPolicy Policy, int Credentials);

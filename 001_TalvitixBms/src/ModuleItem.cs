@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>Modul-Eintrag.</summary>
+public sealed record ModuleItem(string Key, string? Mode);

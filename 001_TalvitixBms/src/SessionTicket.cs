@@ -1,0 +1,7 @@
+using System;
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>Session-Ticket.</summary>
+public sealed record SessionTicket(string Path, DateTime Expires);

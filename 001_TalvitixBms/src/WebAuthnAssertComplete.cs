@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>WebAuthn-Signatur-Fertigstellung.</summary>
+public sealed record WebAuthnAssertComplete(string? ResponseJson);

@@ -1,0 +1,7 @@
+using System;
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>WebAuthn-Anmeldedatensatz.</summary>
+public sealed record WebAuthnCredentialInfo(string Id, string Name, string Attachment, DateTime Created);

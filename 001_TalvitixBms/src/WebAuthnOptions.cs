@@ -1,0 +1,6 @@
+using System.Net.Http;
+
+namespace Talvitix.Bms;
+
+/// <summary>WebAuthn-Optionen.</summary>
+public sealed record WebAuthnOptions(string Json);

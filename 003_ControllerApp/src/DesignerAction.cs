@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Threading.Channels;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Talvitix.Suite.Core;
+
+namespace Controller.App;
+
+/// <summary>Was die Designerfläche zu tun hat.</summary>
+public enum DesignerAction { Save, Create, SaveAsTemplate }
