@@ -8,6 +8,39 @@ using System.Text.Json;
 
 namespace Talvitix.Bms;
 
+/// <summary>JSON-Format aller BMS-Nachrichten (und der Dateien des Controllers).</summary>
+public static class Json
+{
+    public static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    /// <summary>Base64url ohne Auffüllung.</summary>
+    public static string B64Url(byte[] data) =>
+        Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    /// <summary>Wirft FormatException bei ungültiger Eingabe.</summary>
+    public static byte[] FromB64Url(string s)
+    {
+        var b = s.Replace('-', '+').Replace('_', '/');
+        return Convert.FromBase64String(b.PadRight(b.Length + (4 - b.Length % 4) % 4, '='));
+    }
+}
+
+public sealed record EnrollRequest(string Secret, string ClientName, string PublicKey);
+
+public sealed record EnrollResponse(string ClientId, string ServerId, string ServerName);
+
+public sealed record HealthResponse(string ServerId, string ServerName);
+
+public sealed record MeResponse(string ClientId, string Name, string? ProfileId);
+
+public sealed record UploadStart(string Path, long Size, string Sha256);
+
+public sealed record UploadStarted(string UploadId, int ChunkSize);
+
+public sealed record StoreSettings(int MaxUploadMb);
+
+public sealed record StoreFile(string Path, long Size, string Sha256, DateTime Uploaded);
+
 public sealed record EventDto(DateTime? Time, string Level, string Source, string Message, string? Data = null);
 
 public sealed record EventBatch(List<EventDto> Events);

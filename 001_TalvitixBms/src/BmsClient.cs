@@ -176,7 +176,16 @@ public sealed class BmsClient : IDisposable
         return await resp.Content.ReadAsByteArrayAsync(ct);
     }
 
-    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, byte[]? body, CancellationToken ct)
+    /// <summary>Öffnet eine Datei aus dem gemeinsamen Store als Datenstrom, ohne sie ganz zu laden.</summary>
+    public async Task<Stream> OpenDownloadAsync(string storePath, CancellationToken ct = default)
+    {
+        var resp = await SendAsync(HttpMethod.Get, "api/v1/store/" + storePath.TrimStart('/'), null, ct,
+            HttpCompletionOption.ResponseHeadersRead);
+        return await resp.Content.ReadAsStreamAsync(ct);
+    }
+
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, byte[]? body, CancellationToken ct,
+        HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
     {
         // Signing needs both the client id and the private key, so unpaired instances stop here.
         if (_id is null || _key is null) throw new InvalidOperationException("Nicht gekoppelt.");
@@ -199,7 +208,7 @@ public sealed class BmsClient : IDisposable
             RequestSigning.Sign(_key, RequestSigning.Canonical(method.Method, absolutePath, ts, nonce, body)));
         if (body.Length > 0)
             req.Content = new ByteArrayContent(body) { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } };
-        var resp = await Wrap(() => _http.SendAsync(req, ct));
+        var resp = await Wrap(() => _http.SendAsync(req, completion, ct));
         try
         {
             await Check(resp, ct);
