@@ -84,11 +84,11 @@ public static class Authenticode
             var status = r == 0 ? SignatureStatus.Valid
                 : (r == TrustEProviderUnknown || r == TrustESubjectFormUnknown
                     || r == TrustENoSignature)
-                ? SignatureStatus.NotSigned
+                ? SignatureStatus.Unsigned
                 : SignatureStatus.Invalid;
             // The signer is read for Invalid results too, so a failed check can still name who
             // signed the file.
-            return new SignatureInfo(status, status == SignatureStatus.NotSigned ? null : Signer(path));
+            return new SignatureInfo(status, status == SignatureStatus.Unsigned ? null : Signer(path));
         }
         finally
         {

@@ -54,6 +54,7 @@ public static class InstallDetector
             catch (System.Security.SecurityException) { /* Root gesperrt; weiter */ }
             catch (UnauthorizedAccessException) { /* Root gesperrt; weiter */ }
             catch (IOException) { /* Root gesperrt; weiter */ }
+            catch (PlatformNotSupportedException) { /* keine Registry (nicht Windows); weiter */ }
         }
         return list;
     }

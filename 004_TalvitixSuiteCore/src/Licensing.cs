@@ -33,6 +33,16 @@ public sealed class LicenseInfo
         Valid && Payload is not null && !string.IsNullOrEmpty(feature) &&
         (Payload.Features.Contains("*") || Payload.Features.Contains(feature, StringComparer.OrdinalIgnoreCase));
 
+    /// <summary>Testlizenz: ihre ganze Laufzeit (ausgestellt bis Ablauf) ist nicht länger als TrialDays.</summary>
+    public bool IsTrial => Payload?.Expires is { } exp && exp - Payload.Issued <= TimeSpan.FromDays(TrialDays);
+
+    /// <summary>Laufzeit einer Testlizenz in Tagen (wie LicenseDb.TrialDays der Keygen).</summary>
+    public const int TrialDays = 7;
+
+    /// <summary>Angefangene Tage bis zum Ablauf; 0, wenn abgelaufen oder unbefristet.</summary>
+    public int DaysLeft(DateTimeOffset now) =>
+        Payload?.Expires is { } exp && exp > now ? (int)Math.Ceiling((exp - now).TotalDays) : 0;
+
     public static LicenseInfo Invalid(string error, string token = "") => new() { Valid = false, Error = error, Token = token };
 }
 

@@ -57,6 +57,19 @@ public sealed class ModuleService
     /// <summary>Lizenz (Freischaltung lizenzpflichtiger Features).</summary>
     public LicenseService License { get; }
 
+    /// <summary>Lizenzsperre; offen, bis EnforceLicense sie an die Lizenz bindet.</summary>
+    public LicenseGate Gate { get; private set; } = LicenseGate.Open;
+
+    /// <summary>Ab jetzt sperrt der Controller ohne gültige Lizenz.</summary>
+    public void EnforceLicense() => Gate = LicenseGate.For(License);
+
+    /// <summary>Während der Sperre laufen keine Module.</summary>
+    public void EnforceLock()
+    {
+        if (!Gate.IsLocked) return;
+        foreach (var id in _running.Keys.ToList()) Stop(id);
+    }
+
     public ControllerRole Role => _paths.Role;
 
     public ModulePolicy Policy => new(_paths);
@@ -175,6 +188,7 @@ public sealed class ModuleService
     public async Task InstallOrUpdateAsync(string id, IProgress<double>? progress = null,
         CancellationToken ct = default, string? version = null)
     {
+        Gate.Require("Die Installation von Modulen");
         var fmods = _lastFeed?.Modules.Where(m => m.Id == id).ToList() ?? new();
         // A requested version is compared as Version, so "1.2" and "1.2.0" do not match because
         // their build parts differ.
@@ -241,6 +255,7 @@ public sealed class ModuleService
     /// </summary>
     public void Start(string id)
     {
+        Gate.Require("Der Start von Modulen");
         if (IsRunning(id)) return;
         var st = _store.LoadState();
         var inst = st.Modules.FirstOrDefault(i => i.Id == id)

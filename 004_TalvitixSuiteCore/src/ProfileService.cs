@@ -46,7 +46,7 @@ public sealed class ProfileService
                   ?? new()
                 : new();
         }
-        catch (JsonException) { return new(); }
+        catch (JsonException) { return new List<ProfileDraft>(); }
     }
 
     public void SaveDraft(ProfileDraft d)
@@ -125,7 +125,7 @@ public sealed class ProfileService
         d.ModuleIds = _modules.List().Where(m => m.InstalledVersion != null).Select(m => m.Id).ToList();
         d.StoreIds = _software.Stores.Load().Select(s => s.Id).ToList();
         var loaded = await _software.LoadAsync(ct);
-        d.CustomApps = loaded.Modules.Where(m => m.State != SoftwareState.NotAvailable && m.App.Approved)
+        d.CustomApps = loaded.Modules.Where(m => m.State != SoftwareState.NotInstalled && m.App.Approved)
             .Select(m => new ProfileCustomApp { StoreId = m.Store.Id, AppId = m.App.Id, Name = m.App.Name }).ToList();
         d.ResourceIds = _modules.Workspace.Load().Select(r => r.Id).ToList();
         var ms = _modules.ModuleSettings;
@@ -585,7 +585,7 @@ public sealed class ProfileService
                 var step = new ProfileStep(title, status, message);
                 Add(step);
             }
-            catch (Exception e) when (e is ProfileException or SoftwareException or InstallException
+            catch (Exception e) when (e is ProfileException or SoftwareException or InstallException or LicenseRequiredException
                                        or FeedException or SignatureException or AccessDeniedException
                                        or IOException or HttpRequestException
                                        or InvalidOperationException or ArgumentException
@@ -777,7 +777,7 @@ public sealed class ProfileService
                     var (state, version) = _software.Recheck(m.App);
                     // The program is looked for again after the installer runs. A clean installer
                     // exit alone does not mean the program was installed.
-                    return state != SoftwareState.NotAvailable
+                    return state != SoftwareState.NotInstalled
                         ? (StepStatus.Ok, $"installiert ({version})")
                         : (StepStatus.Warning, "Installer lief durch, Programm wird aber nicht erkannt");
                 });
@@ -800,14 +800,14 @@ public sealed class ProfileService
                     "nach Windows-Rechten (lokale Administratoren sind Admin-Controller, " +
                     "alle anderen Benutzer-Controller)"));
             }
-            try { ControllerRole.Write(d.Controller.Role == "user" ? RoleKind.User : RoleKind.Administrator); }
+            try { ControllerRole.Write(d.Controller.Role == "user" ? RoleKind.User : RoleKind.Admin); }
             catch (UnauthorizedAccessException)
             {
                 return Task.FromResult((StepStatus.Warning,
                     "Rolle nicht gesetzt: dafür braucht der Aufruf Windows-Administratorrechte"));
             }
             return Task.FromResult((StepStatus.Ok, ControllerRole.Label(d.Controller.Role == "user"
-                ? RoleKind.User : RoleKind.Administrator)));
+                ? RoleKind.User : RoleKind.Admin)));
         }, machine);
 
         // Vorwahlen der Programme und Modul-Policy gelten für das angemeldete Konto.

@@ -26,6 +26,9 @@ public static class RemoteSource
     // FTPS-Hosts, für die nicht bestandene Zertifikatsprüfungen zugelassen werden.
     static readonly ConcurrentDictionary<string, byte> FtpUntrustedHosts = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Öffnet eine Datei im Dateibaum des gekoppelten BMS (bms://-Quellen); setzt die App.</summary>
+    public static Func<string, CancellationToken, Task<Stream>>? BmsOpener { get; set; }
+
     /// <summary>Prüft, ob die Quelle eine http(s)://-Adresse ist.</summary>
     public static bool IsHttp(string location)
         => Uri.TryCreate(location, UriKind.Absolute, out var u)
@@ -60,6 +63,13 @@ public static class RemoteSource
             return await r.Content.ReadAsStreamAsync(ct);
         }
         if (IsFtp(location)) return await OpenFtpAsync(location, relative, ct);
+        if (location.StartsWith("bms://", StringComparison.OrdinalIgnoreCase))
+        {
+            // As with FTP, the path is handed on as text, so ".." is refused.
+            if (relative.Contains("..")) throw new FeedException("Ungültiger Pfad.");
+            var opener = BmsOpener ?? throw new FeedException("Keine Verbindung zum BMS eingerichtet.");
+            return await opener(location["bms://".Length..].Trim('/') + "/" + relative.TrimStart('/'), ct);
+        }
 
         // The combined path is normalised and must still start with the normalised location;
         // otherwise the relative part led outside the source.

@@ -122,7 +122,7 @@ public sealed class SoftwareInstaller
         if (plan.Signature.Status == SignatureStatus.Invalid)
             throw new SoftwareException("Die Signatur des Installers ist ungültig (Datei verändert oder nicht vertrauenswürdig). " +
                                         "Installation blockiert.");
-        if (plan.Signature.Status == SignatureStatus.NotSigned && !allowUnsigned)
+        if (plan.Signature.Status == SignatureStatus.Unsigned && !allowUnsigned)
             throw new SoftwareException("Der Installer ist nicht signiert. " +
                                         "Ohne ausdrückliche Freigabe wird er nicht gestartet.");
 

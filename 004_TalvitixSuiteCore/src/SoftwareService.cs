@@ -16,6 +16,9 @@ public sealed class SoftwareService
     public SoftwareInstaller Installer { get; }
     public ControllerRole Role => _paths.Role;
 
+    /// <summary>Lizenzsperre für Katalog und Installation (die App setzt die der Module).</summary>
+    public LicenseGate Gate { get; set; } = LicenseGate.Open;
+
     private string? IconFile(SoftwareApp a, SoftwareStore s) =>
         a.Icon != null && a.IconSha256 is { Length: >= 12 } iconSha
             ? Path.Combine(_paths.IconsDir, $"app-{s.Id}-{a.Id}-{iconSha.Substring(0, 12).ToLowerInvariant()}.png")
@@ -105,6 +108,7 @@ public sealed class SoftwareService
 
     public async Task<CustomLoadResult> LoadAsync(CancellationToken ct = default)
     {
+        Gate.Require("Das Laden der Softwarequellen");
         var modules = new List<CustomModule>();
         var errors = new List<string>();
         var snapshot = InstallDetector.Snapshot();
@@ -227,6 +231,7 @@ public sealed class SoftwareService
         IProgress<double>? progress = null, CancellationToken ct = default,
         IReadOnlyDictionary<string, string>? values = null)
     {
+        Gate.Require("Die Installation von Programmen");
         // The approval check is repeated here because a module could be passed in without going
         // through LoadAsync.
         if (!_paths.Role.IsAdmin && !m.App.Approved) throw new AccessDeniedException("Dieses Programm ist nicht freigegeben.");

@@ -41,6 +41,19 @@ public sealed class SoftwareStoreService
         Write(Load().Where(s => s.Id != id).ToList());
     }
 
+    /// <summary>
+    /// Nimmt die Software des gekoppelten BMS als Quelle auf, falls sie fehlt; true, wenn sie neu ist.
+    /// Kein Admin-Vorbehalt: die Quelle folgt aus der Kopplung, nicht aus einer Wahl des Nutzers.
+    /// </summary>
+    public bool EnsureBmsSource()
+    {
+        var all = Load().ToList();
+        if (all.Any(s => s.Location == BmsServices.SoftwareLocation)) return false;
+        Write(all.Append(new SoftwareStore { Name = "BMS Software", Location = BmsServices.SoftwareLocation })
+            .OrderBy(x => x.Name, StringComparer.CurrentCultureIgnoreCase).ToList());
+        return true;
+    }
+
     void Write(List<SoftwareStore> all)
     {
         // Writing to a temporary file and then moving it keeps a crash mid-write from leaving a

@@ -37,7 +37,7 @@ public sealed class SuiteBroker : IDisposable
         // Default pipe name is derived from the user SID (or user name), e.g. the first 16 hex
         // chars of its SHA-256, so each user gets a stable, distinct pipe.
         PipeName = pipeName ?? "talvitix-suite-" + Convert.ToHexString(SHA256.HashData(
-            Encoding.UTF8.GetBytes(WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName)))[..16].ToLowerInvariant();
+            Encoding.UTF8.GetBytes((OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : null) ?? Environment.UserName)))[..16].ToLowerInvariant();
     }
 
     public string Register(string moduleId)
