@@ -388,7 +388,8 @@ public sealed class ProfileService
                 ? JsonSerializer.Deserialize<PendingProfile>(File.ReadAllText(_paths.PendingMeta), ProfileCodec.Json)
                 : null;
         }
-        catch (JsonException) { return null; }
+        // A pending file restricted to another account is not ours.
+        catch (Exception e) when (e is JsonException or UnauthorizedAccessException) { return null; }
     }
 
     /// <summary>

@@ -1,0 +1,121 @@
+using System.IO.Compression;
+using Talvitix.Suite.Core;
+using Xunit;
+
+namespace Talvitix.Tests;
+
+public class CoreTests
+{
+    [Fact]
+    public void LicenseGate_LocksWithoutValidLicenseAndUnlocksWithOne()
+    {
+        using var env = new TestEnv();
+        var svc = env.Modules();
+        Assert.True(svc.Gate.IsLocked);
+        Assert.NotEmpty(svc.Gate.Reason);
+        Assert.False(svc.License.Activate(env.License(DateTimeOffset.UtcNow.AddDays(-1))).Valid);
+        Assert.True(svc.Gate.IsLocked);
+        Assert.True(svc.License.Activate(env.License(DateTimeOffset.UtcNow.AddDays(30))).Valid);
+        Assert.False(svc.Gate.IsLocked);
+        svc.Gate.Require("x");
+        // An expired licence already on disk locks again.
+        File.WriteAllText(env.Paths().LicenseFile, env.License(DateTimeOffset.UtcNow.AddMinutes(-1)));
+        Assert.True(svc.Gate.IsLocked);
+        Assert.Throws<LicenseRequiredException>(() => svc.Gate.Require("x"));
+        Assert.False(LicenseGate.Open.IsLocked);
+    }
+
+    [Fact]
+    public void LicenseInfo_TrialIsAShortTermLicense()
+    {
+        using var env = new TestEnv();
+        var now = DateTimeOffset.UtcNow;
+        var trial = LicenseToken.Verify(LicenseToken.Create(new LicensePayload { Issued = now, Expires = now.AddDays(6.5) }, env.Key, env.KeyId), env.Verifier, now);
+        Assert.True(trial.IsTrial);
+        Assert.Equal(7, trial.DaysLeft(now));
+        Assert.False(LicenseToken.Verify(env.License(now.AddDays(300)), env.Verifier, now).IsTrial);
+    }
+
+    [Fact]
+    public async Task InstallModule_FromSignedLocalFeed_IsRefusedWhileLockedThenInstalled()
+    {
+        using var env = new TestEnv();
+        var feed = env.Dir("feed");
+        env.Feed(feed, 1, TestEnv.Package(feed, "demo-mod", "1.0.0"));
+        var svc = env.Modules();
+        svc.SaveSettings(new SuiteSettings { FeedLocation = feed });
+        await svc.RefreshFeedAsync();
+        await Assert.ThrowsAsync<LicenseRequiredException>(() => svc.InstallOrUpdateAsync("demo-mod"));
+
+        svc.License.Activate(env.License(DateTimeOffset.UtcNow.AddDays(30)));
+        await svc.InstallOrUpdateAsync("demo-mod");
+        var m = Assert.Single(svc.List());
+        Assert.Equal(("1.0.0", ModuleStatus.Installed), (m.InstalledVersion, m.Status));
+        Assert.True(File.Exists(Path.Combine(env.Paths().ModuleVersionDir("demo-mod", "1.0.0"), PackageInstaller.ManifestFile)));
+    }
+
+    [Theory]
+    [InlineData("hash", "Prüfsumme")]
+    [InlineData("escape", "ungültigen Pfad")]
+    [InlineData("entry", "Startpunkt")]
+    [InlineData("id", "passt nicht")]
+    public async Task InstallModule_RefusesBadPackages(string fault, string message)
+    {
+        using var env = new TestEnv();
+        var feed = env.Dir("feed");
+        var m = fault switch
+        {
+            "escape" => TestEnv.Package(feed, "demo-mod", "1.0.0", z => TestEnv.Add(z, "../evil.txt", "x")),
+            "entry" => TestEnv.Package(feed, "demo-mod", "1.0.0", entry: "missing.sh"),
+            _ => TestEnv.Package(feed, "demo-mod", "1.0.0"),
+        };
+        if (fault == "hash") m.Sha256 = new string('0', 64);
+        if (fault == "id") File.Move(Path.Combine(feed, "demo-mod-1.0.0.zip"), Path.Combine(feed, "demo-mod-2.0.0.zip"));
+        if (fault == "id") m.Version = "2.0.0";
+        var installer = new PackageInstaller(env.Paths(), new HttpClient());
+        var e = await Assert.ThrowsAsync<InstallException>(() => installer.InstallAsync(feed, m, new Version(1, 0)));
+        Assert.Contains(message, e.Message);
+        Assert.False(File.Exists(Path.Combine(env.Root, "evil.txt")));
+        Assert.False(Directory.Exists(env.Paths().ModulesDir));
+    }
+
+    [Fact]
+    public void ModuleSettingsStore_SavesPerModuleAndRefusesBadIds()
+    {
+        using var env = new TestEnv();
+        var store = new ModuleSettingsStore(env.Paths());
+        Assert.Null(store.Get("sec-manager"));
+        store.Save("sec-manager", "{\"a\":1}");
+        Assert.Equal("{\"a\":1}", store.Get("sec-manager"));
+        Assert.Equal(["sec-manager"], store.ModuleIds());
+        Assert.Throws<ArgumentException>(() => store.Save("../x", "{}"));
+    }
+
+    [Fact]
+    public void ProfileFile_SaveLoadInspectOpen_AndUnreadableFileRefused()
+    {
+        using var env = new TestEnv();
+        var data = new ProfileData { Name = "Büro", Revision = 3, Created = DateTimeOffset.UtcNow, User = new ProfileUser { Email = "a@b.de" } };
+        var path = Path.Combine(env.Root, "p.inzprofile");
+        ProfileCodec.Export(data, env.Key, "ein-langes-passwort").Save(path);
+        var file = ProfileFile.Load(path);
+        var info = ProfileCodec.Inspect(file, env.Verifier);
+        Assert.True(info.SignatureValid && info.Encrypted);
+        Assert.Null(info.SignatureError);
+        Assert.Equal("a@b.de", ProfileCodec.Open(file, "ein-langes-passwort", env.Verifier).User!.Email);
+        file.Name = "Anders";
+        Assert.NotNull(ProfileCodec.Inspect(file, env.Verifier).SignatureError);
+        File.WriteAllText(path, "{kaputt");
+        Assert.Throws<ProfileException>(() => ProfileFile.Load(path));
+    }
+
+    [Fact]
+    public async Task RemoteSource_BmsLocation_GoesThroughTheBmsOpener()
+    {
+        string? asked = null;
+        RemoteSource.BmsOpener = (p, _) => { asked = p; return Task.FromResult<Stream>(new MemoryStream([1, 2])); };
+        await using var s = await RemoteSource.OpenReadAsync(new HttpClient(), BmsServices.SoftwareLocation, "catalog.json", default);
+        Assert.Equal("software/catalog.json", asked);
+        await Assert.ThrowsAsync<FeedException>(() => RemoteSource.OpenReadAsync(new HttpClient(), "bms://software", "../x", default));
+    }
+}
