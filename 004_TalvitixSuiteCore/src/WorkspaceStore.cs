@@ -11,7 +11,7 @@ namespace Talvitix.Suite.Core;
 /// </summary>
 public sealed class WorkspaceResource
 {
-    public string Id { get; set; }          // eindeutig, stabil
+    public string Id { get; set; } = Guid.NewGuid().ToString("N");   // eindeutig, stabil
     public string Name { get; set; }        // Anzeigename
     public string Type { get; set; }        // siehe ResourceCatalog
     public string Host { get; set; }

@@ -14,16 +14,27 @@ public sealed class TestEnv : IDisposable
     public string KeyId => SignatureVerifier.KeyIdOf(Key.ExportSubjectPublicKeyInfo());
     public SignatureVerifier Verifier => new([new TrustedKey { KeyId = KeyId, PublicKey = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo()) }]);
 
-    public SuitePaths Paths(RoleKind role = RoleKind.Admin) =>
-        new(Path.Combine(Root, "suite"), new ControllerRole(role), Path.Combine(Root, "machine"));
+    /// <param name="suite">Another name gives a second machine's suite root.</param>
+    public SuitePaths Paths(RoleKind role = RoleKind.Admin, string suite = "suite") =>
+        new(Path.Combine(Root, suite), new ControllerRole(role), Path.Combine(Root, "machine"));
 
     public string Dir(string name) => Directory.CreateDirectory(Path.Combine(Root, name)).FullName;
 
     /// <summary>A module service as App.CreateService builds it, with the licence enforced.</summary>
-    public ModuleService Modules(RoleKind role = RoleKind.Admin)
+    public ModuleService Modules(RoleKind role = RoleKind.Admin, string suite = "suite")
     {
-        var svc = new ModuleService(Paths(role), Verifier, new HttpClient(), new Version(1, 0, 0));
+        var svc = new ModuleService(Paths(role, suite), Verifier, new HttpClient(), new Version(1, 0, 0));
         svc.EnforceLicense();
+        return svc;
+    }
+
+    /// <summary>An admin module service with a valid licence, reading the given feed folder.</summary>
+    public async Task<ModuleService> Licensed(string feed, string suite = "suite", params string[] features)
+    {
+        var svc = Modules(RoleKind.Admin, suite);
+        svc.License.Activate(License(DateTimeOffset.UtcNow.AddDays(30), features));
+        svc.SaveSettings(new SuiteSettings { FeedLocation = feed });
+        await svc.RefreshFeedAsync();
         return svc;
     }
 
@@ -42,16 +53,19 @@ public sealed class TestEnv : IDisposable
 
     /// <summary>Writes a module package ({id}-{version}.zip) into the feed folder and returns its feed entry.</summary>
     public static FeedModule Package(string feed, string id, string version, Action<ZipArchive>? extra = null,
-        string entry = "run.sh", string script = "#!/bin/sh\nenv > \"$TALVITIX_SUITE_DATA/env.txt\"\n")
+        string entry = "run.sh", string script = "#!/bin/sh\nenv > \"$TALVITIX_SUITE_DATA/env.txt\"\n",
+        Action<ModuleManifest>? manifest = null)
     {
         var file = Path.Combine(feed, $"{id}-{version}.zip");
         using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
         {
-            Add(zip, "module.json", JsonSerializer.Serialize(new ModuleManifest
+            var man = new ModuleManifest
             {
                 Id = id, Version = version, Name = id.ToUpperInvariant(),
                 Entry = new ModuleEntry { Exe = entry }, LicenseFeature = "pro",
-            }, Json.Options));
+            };
+            manifest?.Invoke(man);
+            Add(zip, "module.json", JsonSerializer.Serialize(man, Json.Options));
             Add(zip, "run.sh", script).ExternalAttributes = Convert.ToInt32("755", 8) << 16;
             extra?.Invoke(zip);
         }
