@@ -102,7 +102,11 @@ public class SoftwareTests
 
         // Windows-only from here: Authenticode.Check (WinVerifyTrust in wintrust.dll) after the download.
         if (OperatingSystem.IsWindows())
-            Assert.Equal("/S", (await sw.PrepareInstallAsync(m)).Arguments);
+        {
+            var plan = await sw.PrepareInstallAsync(m);
+            Assert.Equal("/S", plan.Arguments);
+            SoftwareInstaller.Cleanup(plan);
+        }
         else
             await Assert.ThrowsAsync<DllNotFoundException>(() => sw.PrepareInstallAsync(m));
 
