@@ -22,13 +22,13 @@ mariadb-install-db --no-defaults --user="$(id -un)" --datadir="$DB/data" --skip-
   --auth-root-authentication-method=socket --auth-root-socket-user="$(id -un)" >"$DB/install.log" 2>&1 \
   || { cat "$DB/install.log"; exit 1; }
 mariadbd --no-defaults --user="$(id -un)" --datadir="$DB/data" --socket="$DB/mariadbd.sock" \
-  --skip-networking --pid-file="$DB/mariadbd.pid" --log-error="$DB/mariadbd.log" </dev/null &
+  --skip-networking --pid-file="$DB/mariadbd.pid" --log-error="$DB/mariadbd.log" </dev/null 2>>"$DB/mariadbd.log" &
 MARIADB=$!
 for _ in $(seq 60); do
   mariadb-admin --no-defaults --socket="$DB/mariadbd.sock" -u root ping >/dev/null 2>&1 && break
   sleep 0.5
 done
-mariadb --no-defaults --socket="$DB/mariadbd.sock" -u root <<'SQL'
+mariadb --no-defaults --socket="$DB/mariadbd.sock" -u root <<'SQL' || { cat "$DB/mariadbd.log"; exit 1; }
 CREATE DATABASE talvitix_test CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
 CREATE USER 'talvitix'@'localhost' IDENTIFIED BY 'talvitix-test';
 GRANT ALL ON talvitix_test.* TO 'talvitix'@'localhost';
