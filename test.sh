@@ -5,6 +5,7 @@
 # the schema from tools/DbSetup, and the tests find its access file in TALVITIX_TEST_DB_ACCESS.
 set -euo pipefail
 cd "$(dirname "$0")"
+PATH="$PATH:/usr/sbin"
 
 if ! command -v mariadbd >/dev/null; then
   export DEBIAN_FRONTEND=noninteractive
