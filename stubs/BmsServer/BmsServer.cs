@@ -114,7 +114,11 @@ public static class BmsStandIn
                 return Ok(new EnrollResponse(c.Id, serverId, serverName));
             });
             api.MapGet("/health", () => Ok(new HealthResponse(serverId, serverName)));
-            api.MapGet("/me", (HttpContext x) => Ok(new MeResponse(Me(x).Id, Me(x).Name, Me(x).Profile)));
+            api.MapGet("/me", (HttpContext x) =>
+            {
+                var c = Me(x);
+                return Ok(new MeResponse(c.Id, c.Name, c.Profile));
+            });
             api.MapPost("/events", (HttpContext x) =>
             {
                 foreach (var e in Body<EventBatch>(x).Events)
@@ -295,14 +299,15 @@ public static class BmsStandIn
             var x = f.HttpContext;
             using var ms = new MemoryStream();
             await x.Request.Body.CopyToAsync(ms);
-            x.Items["body"] = ms.ToArray();
+            var body = ms.ToArray();
+            x.Items["body"] = body;
             await one.WaitAsync();
             try
             {
                 var path = x.Request.Path.Value!;
                 if (path is not ("/api/v1/enroll" or "/api/v1/health"))
                 {
-                    if (Authenticate(x, ms.ToArray()) is not { } c)
+                    if (Authenticate(x, body) is not { } c)
                         return Err(401, "unauthorized", "Anfrage abgelehnt: Gerät unbekannt, Zeit, Nonce oder Signatur ungültig.");
                     if (path.StartsWith("/api/v1/admin/") && !c.Admin)
                         return Err(403, "forbidden", "Nur für den Administrator des BMS.");
