@@ -44,4 +44,5 @@ EOF
 export TALVITIX_TEST_DB_ACCESS="$DB/ibm_access.txt"
 
 dotnet run --project tools/DbSetup -- init --ssl-mode None --access "$TALVITIX_TEST_DB_ACCESS"
+dotnet build examples/Keygen --nologo -v q
 dotnet test tests/Talvitix.Tests --nologo
