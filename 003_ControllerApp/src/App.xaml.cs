@@ -103,7 +103,7 @@ public partial class App : System.Windows.Application
     {
         ApplicationThemeManager.Apply(ApplicationTheme.Dark, Wpf.Ui.Controls.WindowBackdropType.None, updateAccent: true);
         // Akzent = Hausfarbe (CI): fest statt aus dem Windows-Systemakzent.
-        ApplicationAccentColorManager.Apply(WpfColor.FromRgb(0xE0, 0x24, 0x3C), ApplicationTheme.Dark, updateAccent: false);
+        ApplicationAccentColorManager.Apply(WpfColor.FromRgb(0xE0, 0x24, 0x3C), ApplicationTheme.Dark, systemGlassColor: false);
         // Akzentstufen von Wpf.Ui auf die CI-Marke.
         foreach (var (k, hex) in new[] { ("Primary", "#FFE0243C"), ("Secondary", "#FFC81F35"), ("Tertiary", "#FFB01B2E") })
         {
@@ -127,7 +127,7 @@ public partial class App : System.Windows.Application
                     ControllerRole.WriteWindowsBased();
                 else
                     ControllerRole.Write(args[ri + 1].Equals("user", System.StringComparison.OrdinalIgnoreCase)
-                        ? RoleKind.Operator : RoleKind.Admin);
+                        ? RoleKind.User : RoleKind.Admin);
                 Shutdown(0);
             }
             catch (System.UnauthorizedAccessException) { Shutdown(5); }

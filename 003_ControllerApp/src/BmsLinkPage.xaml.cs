@@ -135,7 +135,7 @@ public partial class BmsLinkPage : Page
           "Die Kopplung mit dem BMS auf diesem Rechner entfernen?\n\n"
         + "Auf dem Server bleibt das Gerät eingetragen; dort sperren Sie es mit „bms revoke <Gerät-ID>“. "
         + "Zum erneuten Verbinden brauchen Sie einen neuen Code.",
-          "BMS Link", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+          "BMS Link", System.Windows.MessageBoxButton.YesNo, MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
     // This clears only the local pairing. The device stays registered on the server.
     Store.Clear();
     StatusBadge.Content = "";
@@ -217,7 +217,7 @@ public partial class BmsLinkPage : Page
     // A click is ignored unless the Tag holds a string credential id.
     if (sender is not Button { Tag: string id }) return;
     if (MessageBox.Show("Dieses Sicherheitsmerkmal entfernen?", "BMS Link",
-          MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+          System.Windows.MessageBoxButton.YesNo, MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes) return;
     try { await Svc.RemoveCredentialAsync(id); await LoadAuthAsync(); }
     catch (BmsException ex) { Say(ex.Message, true); }
   }

@@ -18,7 +18,7 @@ internal static class BmsUi
   /// Builds a two-row grid: the title bar in row 0, with row 1 reserved for Body. The content
   /// extends into the title bar, so the TitleBar control draws the caption.
   /// </summary>
-  public static FluentWindow Shell(Window owner, string title, double w, double h)
+  public static FluentWindow Shell(Window? owner, string title, double w, double h)
   {
     var win = new FluentWindow { Title = title, Width = w, Height = h, Owner = owner,
       WindowStartupLocation = WindowStartupLocation.CenterOwner,

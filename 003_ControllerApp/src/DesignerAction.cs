@@ -7,4 +7,4 @@ using Talvitix.Suite.Core;
 namespace Controller.App;
 
 /// <summary>Was die Designerfläche zu tun hat.</summary>
-public enum DesignerAction { Save, Create, SaveAsTemplate }
+public enum DesignerAction { None, Save, Create, SaveAsTemplate }

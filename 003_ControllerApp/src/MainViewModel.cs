@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.IO;
+using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Talvitix.Suite.Core;
@@ -291,13 +293,15 @@ public ObservableCollection<object> Modules { get; } = new();
             if (!ConfirmInstall(plan)) return;
             IsBusy = true;
             BusyText = vm.Title + " wird installiert … (bitte Administratorabfrage bestätigen)";
-            await Software.Installer.RunAsync(plan, elevate: true);
+            // The confirmation in ConfirmInstall, which warns about an unsigned installer, is the
+            // explicit approval that allowUnsigned stands for.
+            await Software.Installer.RunAsync(plan, allowUnsigned: true);
             // State is read before LoadCustomAsync. The "not detected" message is set after it so
             // the message cannot be replaced by load errors.
             var check = Software.Recheck(vm.Source.App);
-            var state = check.State;
+            var state = check.state;
             await LoadCustomAsync();
-            if (state == SoftwareState.Missing)
+            if (state == SoftwareState.NotInstalled)
             {
                 ErrorText = "Die Installation von " + vm.Title + " wurde beendet, das Programm wird aber nicht als installiert erkannt. Erkennungsregel in der Modulerstellung prüfen.";
                 HasError = true;

@@ -4,33 +4,6 @@ using Wpf.Ui.Controls;
 
 namespace Controller.App;
 
-/// <summary>The result dialog after a successful export.</summary>
-public partial class ExportResultDialog : FluentWindow
-{
-    public ExportResultDialog(string name, string path, string fingerprint, bool encrypted)
-    {
-        InitializeComponent();
-        Info.Text = $"Profil „{name}“ wurde nach\n{path}\nexportiert und signiert" + (encrypted ? " (verschlüsselt)." : " (nicht verschlüsselt).");
-        // The box shows the Pretty form, while the command line uses the raw fingerprint.
-        FpBox.Text = ProfileCodec.Pretty(fingerprint);
-        // The password option is added only for encrypted exports, with a placeholder to replace.
-        CmdBox.Text = "SuiteController.exe --import-profile \"" + path + "\" --trust " + fingerprint
-                      + (encrypted ? " --password-file \"<Datei mit dem Passwort>\"" : "");
-        Note.Text = "Der Fingerabdruck sorgt dafür, dass nur Profile dieses Admin-Controllers akzeptiert werden. " +
-                    (encrypted ? "Das Passwort bitte nicht in der Kommandozeile übergeben, sondern aus einer geschützten Datei (--password-file) oder der Umgebungsvariable TALVITIX_PROFILE_PASSWORD lesen lassen. " : "") +
-                    "Ein erneuter Import mit gleicher oder älterer Revision wird übersprungen (--force erzwingt ihn).";
-    }
-
-    private void Copy_Click(object sender, RoutedEventArgs e)
-    {
-        // Clipboard access throws ExternalException while another process holds the clipboard. The
-        // copy is then silently skipped.
-        try { System.Windows.Clipboard.SetText(CmdBox.Text); } catch (System.Runtime.InteropServices.ExternalException) { }
-    }
-
-    private void Close_Click(object sender, RoutedEventArgs e) => Close();
-}
-
 /// <summary>Main window: NavigationView, lock banner.</summary>
 public partial class MainWindow
 {

@@ -37,6 +37,23 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
     private readonly List<ModuleBlock> _blocks;
     private readonly FrameworkElement[]? _pages;
 
+    public ProfileDesignerWindow(ProfileDraft draft, IReadOnlyList<ModuleInfo> modules, IReadOnlyList<SoftwareStore> stores,
+        IReadOnlyList<CustomModule> apps, IReadOnlyList<WorkspaceResource> resources, string feedText,
+        ProfileService profiles, ILicenseServer? server, IReadOnlyList<ProfileDraft> templates)
+    {
+        InitializeComponent();
+        _d = draft;
+        _moduleInfos = modules;
+        _profiles = profiles;
+        _server = server;
+        _templateMode = draft.IsTemplate;
+        _stores = [];
+        _res = [];
+        _appRows = [];
+        _blocks = [];
+        // Noch offen: Formular aus dem Entwurf füllen, Auswahllisten, Modulblöcke, App-Zeilen und Vorlagen aufbauen.
+    }
+
     private void BuildModules()
     {
         ModulePanel.Children.Clear();

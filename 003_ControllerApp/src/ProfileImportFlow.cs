@@ -96,7 +96,7 @@ namespace Controller.App
             {
                 var dlg = new PasswordDialog("Profil entschlüsseln",
                     $"Das Profil „{info.Name}“ ist verschlüsselt. Bitte das Passwort eingeben.",
-                    reveal: false)
+                    confirm: false)
                 {
                     Owner = owner
                 };
@@ -123,9 +123,9 @@ namespace Controller.App
 
             try
             {
-                // Passing false for confirmedCrossRole means a profile that switches the
-                // controller role is refused here instead of being confirmed.
-                service.RequireSwitchAllowed(profile, info, confirmedCrossRole: false);
+                // Passing false for freshInstall means a profile that would replace the one
+                // provided or applied on this machine is refused here.
+                service.RequireSwitchAllowed(profile, info, freshInstall: false);
             }
             catch (ProfileException ex)
             {

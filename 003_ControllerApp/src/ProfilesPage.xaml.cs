@@ -274,7 +274,7 @@ namespace Controller.App
                 {
                     var pwd = new PasswordDialog("Profil schützen",
                         "Das Profil enthält Zugangsdaten und wird verschlüsselt. Bitte ein Passwort festlegen (mindestens 12 Zeichen). Es wird für den Import gebraucht.",
-                        reveal: true)
+                        confirm: true)
                     {
                         Owner = Window.GetWindow(this)
                     };
@@ -288,7 +288,7 @@ namespace Controller.App
                 {
                     var pwd = new PasswordDialog("Profil schützen (optional)",
                         "Das Profil enthält keine Zugangsdaten. Mit einem Passwort lässt es sich trotzdem verschlüsseln. Leer lassen = nicht verschlüsselt.",
-                        reveal: false, confirmOnly: true)
+                        confirm: false, optional: true)
                     {
                         Owner = Window.GetWindow(this)
                     };

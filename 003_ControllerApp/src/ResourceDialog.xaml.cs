@@ -5,14 +5,6 @@ using Wpf.Ui.Controls;
 
 namespace Controller.App;
 
-/// <summary>Ein Modul in der Auswahl einer Arbeitsumgebung.</summary>
-public sealed class ModuleChoice
-{
-    public required string Id { get; init; }
-    public required string Title { get; init; }
-    public bool Selected { get; set; }
-}
-
 /// <summary>
 /// Bearbeitet eine Arbeitsumgebung. Welche Felder sichtbar sind, bestimmt allein
 /// die Art aus <see cref="ResourceCatalog"/>.

@@ -5,7 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Talvitix.Bms;
 using Talvitix.Suite.Core;
-using Talvitix.Suite.Core.BmsServices;
+using static Talvitix.Suite.Core.BmsServices;
 
 namespace Controller.App;
 

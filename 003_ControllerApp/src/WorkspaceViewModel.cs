@@ -47,19 +47,19 @@ public sealed partial class ResourceItemVm : ObservableObject
     {
         ResourceKind.Database      => SymbolRegular.Database24,
         ResourceKind.Siem           => SymbolRegular.ShieldLock24,
-        ResourceKind.FileStore  => SymbolRegular.Folder24,
-        ResourceKind.RemoteAccess    => SymbolRegular.Desktop24,
-        ResourceKind.Message    => SymbolRegular.Mail24,
-        _                        => SymbolRegular.Plug24,
+        ResourceKind.FileShare  => SymbolRegular.Folder24,
+        ResourceKind.Directory    => SymbolRegular.Desktop24,
+        ResourceKind.Mail    => SymbolRegular.Mail24,
+        _                        => SymbolRegular.PlugConnected24,
     };
 
     private Color KindColor => Resource.Kind switch
     {
         ResourceKind.Database => Color.FromRgb(0x3D, 0x9B, 0xFF),
         ResourceKind.Siem => Color.FromRgb(0xFF, 0x5A, 0x5F),
-        ResourceKind.FileStore => Color.FromRgb(0xFF, 0xA7, 0x2E),
-        ResourceKind.RemoteAccess => Color.FromRgb(0xB3, 0x6B, 0xFF),
-        ResourceKind.Message => Color.FromRgb(0x2E, 0xCC, 0xA5),
+        ResourceKind.FileShare => Color.FromRgb(0xFF, 0xA7, 0x2E),
+        ResourceKind.Directory => Color.FromRgb(0xB3, 0x6B, 0xFF),
+        ResourceKind.Mail => Color.FromRgb(0x2E, 0xCC, 0xA5),
         _ => Color.FromRgb(0x9A, 0xA7, 0xB5),
     };
     /// <summary>
