@@ -42,16 +42,66 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         ProfileService profiles, ILicenseServer? server, IReadOnlyList<ProfileDraft> templates)
     {
         InitializeComponent();
-        _d = draft;
+        // The designer edits a copy, so Cancel leaves the caller's draft unchanged and only Result
+        // carries the edits. The join password is not serialized and is copied by hand.
+        _d = System.Text.Json.JsonSerializer.Deserialize<ProfileDraft>(
+            System.Text.Json.JsonSerializer.Serialize(draft, ProfileCodec.Json), ProfileCodec.Json)!;
+        _d.JoinPassword = draft.JoinPassword;
         _moduleInfos = modules;
         _profiles = profiles;
         _server = server;
         _templateMode = draft.IsTemplate;
-        _stores = [];
-        _res = [];
-        _appRows = [];
-        _blocks = [];
-        // Noch offen: Formular aus dem Entwurf füllen, Auswahllisten, Modulblöcke, App-Zeilen und Vorlagen aufbauen.
+        // Same order as the Menu entries and the page indexes used by Fail.
+        _pages = new FrameworkElement[] { PageProfile, PageUser, PageModules, PageLicense };
+        _stores = stores.Select(s => new ModuleChoice { Id = s.Id, Title = s.Name, Selected = _d.StoreIds.Contains(s.Id) }).ToList();
+        _res = resources.Select(r => new ModuleChoice { Id = r.Id, Title = r.Name, Selected = _d.ResourceIds.Contains(r.Id) }).ToList();
+        _appRows = new();
+        _blocks = new();
+        StoreList.ItemsSource = _stores;
+        ResList.ItemsSource = _res;
+
+        // Formular füllen: die Umkehrung von Collect, mit denselben Indexzuordnungen.
+        NameBox.Text = _d.Name;
+        DescBox.Text = _d.Description ?? "";
+        RevBox.Text = _d.Revision.ToString();
+        GroupsBox.Text = string.Join(", ", _d.Groups);
+        AuthBox.SelectedIndex = _d.AuthMethod switch { "hello" => 1, "yubikey" => 2, "any" => 3, _ => 0 };
+        AuthRequiredBox.IsChecked = _d.AuthRequired;
+        FeedBox.IsChecked = _d.IncludeFeed;
+        FeedBox.Content = $"Feed einbinden ({feedText})";
+        RoleBox.SelectedIndex = _d.Role switch { "admin" => 1, "user" => 2, "windows" => 3, _ => 0 };
+        UnsignedBox.IsChecked = _d.AllowUnsignedInstallers;
+        PinBox.IsChecked = _d.PinVersions;
+
+        UserName.Text = _d.User.Name;
+        UserMail.Text = _d.User.Email;
+        UserCompany.Text = _d.User.Company ?? "";
+        WinName.Text = _d.User.WindowsName;
+        DomainBox.Text = _d.User.Domain ?? "";
+        JoinOu.Text = _d.JoinOu ?? "";
+        JoinUser.Text = _d.JoinUser;
+        JoinPass.Password = _d.JoinPassword;
+        // Checking either box fires Kind_Changed, which shows the domain and join panels.
+        KindDomain.IsChecked = _d.User.AccountKind == "domain";
+        JoinBox.IsChecked = _d.JoinDomain;
+        LicKey.Text = _d.LicenseKey ?? "";
+
+        BuildModules();
+        // Nur freigegebene Programme lassen sich ins Profil aufnehmen, wie bei FromThisMachineAsync.
+        foreach (var a in apps.Where(a => a.App.Approved))
+            AddApp(a);
+        AppHeader.Visibility = _appRows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        TemplateBox.ItemsSource = templates;
+        TemplateRow.Visibility = templates.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        // Eine Vorlage wird nur gespeichert: sie wird nicht exportiert und nicht erneut zur Vorlage.
+        if (_templateMode)
+        {
+            TemplateBtn.Visibility = Visibility.Collapsed;
+            CreateBtn.Visibility = Visibility.Collapsed;
+            SaveBtn.Content = "Vorlage speichern";
+        }
     }
 
     private void BuildModules()
@@ -342,6 +392,62 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         stack.Children.Add(headerRow);
         stack.Children.Add(block.Settings);
         ModulePanel.Children.Add(new Border
+        {
+            Padding = new Thickness(12, 8, 12, 8),
+            Margin = new Thickness(0, 0, 0, 8),
+            CornerRadius = new System.Windows.CornerRadius(6),
+            BorderThickness = new Thickness(1),
+            BorderBrush = (System.Windows.Media.Brush)FindResource("ControlStrokeColorDefaultBrush"),
+            Background = (System.Windows.Media.Brush)FindResource("ControlFillColorDefaultBrush"),
+            Child = stack
+        });
+    }
+
+    /// <summary>Oberfläche einer App aus einem Store: Aufnahme-Schalter, Titel und Einstellungen.</summary>
+    private void AddApp(CustomModule m)
+    {
+        var a = m.App;
+        // Mandatory wins over optional, as in ApplyTemplate.
+        int mode = _d.CustomApps.Any(x => x.StoreId == m.Store.Id && x.AppId == a.Id) ? 2
+            : _d.OptionalApps.Any(x => x.StoreId == m.Store.Id && x.AppId == a.Id) ? 1 : 0;
+        // App values are keyed by AppId alone, as Collect writes them.
+        var saved = _d.AppValues.GetValueOrDefault(a.Id);
+        var rows = new List<SettingRow>();
+        var row = new AppRow(m.Store.Id, a.Id, a.Name, NewModeBox(mode), new Expander
+        {
+            Header = $"Einstellungen ({a.Settings.Count})",
+            Margin = new Thickness(26, 2, 0, 6),
+            IsExpanded = saved?.Count > 0,
+            Content = BuildRows(a.Settings, saved, rows),
+        }, rows);
+        // Wie bei den Modulen: Einstellungen nur bei aufgenommener App mit Einstellungen.
+        void Prep() => row.Settings.Visibility = row.Mode.SelectedIndex > 0 && rows.Count > 0
+            ? Visibility.Visible : Visibility.Collapsed;
+        row.Mode.SelectionChanged += (_, _) =>
+        {
+            Prep();
+            if (row.Mode.SelectedIndex > 0 && rows.Count > 0) row.Settings.IsExpanded = true;
+        };
+        Prep();
+        _appRows.Add(row);
+
+        var headerRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+                                         Margin = new Thickness(0, 2, 0, 0) };
+        headerRow.Children.Add(row.Mode);
+        // The store name is shown in grey, like the module name.
+        headerRow.Children.Add(new TextBlock
+        {
+            VerticalAlignment = VerticalAlignment.Center,
+            Inlines =
+            {
+                new Run(a.Name) { FontWeight = System.Windows.FontWeights.SemiBold },
+                new Run("   " + m.Store.Name) { Foreground = System.Windows.Media.Brushes.Gray },
+            }
+        });
+        var stack = new StackPanel { Margin = new Thickness(0, 0, 0, 4) };
+        stack.Children.Add(headerRow);
+        stack.Children.Add(row.Settings);
+        AppPanel.Children.Add(new Border
         {
             Padding = new Thickness(12, 8, 12, 8),
             Margin = new Thickness(0, 0, 0, 8),
