@@ -43,15 +43,23 @@ public class ModuleJobTests
     [InlineData("larger", "größer als im Feed")]
     [InlineData("smaller", "nicht die Größe")]
     [InlineData("corrupt", "beschädigt")]
-    public async Task InstallModule_RefusesIncompatiblePackages(string fault, string message)
+    [InlineData("hash", "Prüfsumme")]
+    [InlineData("escape", "ungültigen Pfad")]
+    [InlineData("missing", "Startpunkt")]
+    [InlineData("id", "passt nicht")]
+    public async Task InstallModule_RefusesBadPackages(string fault, string message)
     {
         using var env = new TestEnv();
         var feed = env.Dir("feed");
-        var m = TestEnv.Package(feed, "demo-mod", "1.0.0", entry: fault == "outside" ? "../run.sh" : "run.sh", manifest: man =>
+        var m = TestEnv.Package(feed, "demo-mod", "1.0.0", fault == "escape" ? z => TestEnv.Add(z, "../evil.txt", "x") : null,
+            entry: fault switch { "outside" => "../run.sh", "missing" => "missing.sh", _ => "run.sh" }, manifest: man =>
         {
             if (fault == "controller") man.MinControllerVersion = "2.0";
             if (fault == "dependency") man.Dependencies = [new ModuleDependency { Id = "base-mod", MinVersion = "1.0" }];
         });
+        if (fault == "hash") m.Sha256 = new string('0', 64);
+        if (fault == "id") m.Version = "2.0.0";
+        if (fault == "id") File.Move(Path.Combine(feed, "demo-mod-1.0.0.zip"), Path.Combine(feed, "demo-mod-2.0.0.zip"));
         if (fault == "larger") m.Size--;
         if (fault == "smaller") m.Size++;
         if (fault == "corrupt")
@@ -62,6 +70,7 @@ public class ModuleJobTests
         }
         var e = await Assert.ThrowsAsync<InstallException>(() => new PackageInstaller(env.Paths(), new HttpClient()).InstallAsync(feed, m, new Version(1, 0)));
         Assert.Contains(message, e.Message);
+        Assert.False(File.Exists(Path.Combine(env.Root, "evil.txt")));
         Assert.False(Directory.Exists(env.Paths().ModulesDir));
     }
 
