@@ -11,6 +11,7 @@ public sealed partial class ModuleItemVm : ITile
     public ModuleItemVm(MainViewModel vm, ModuleInfo info) { _vm = vm; Info = info; }
 
     public string Title => string.IsNullOrWhiteSpace(Info.Title) ? Info.Name : Info.Title;
+    public string? IconPath => Info.IconPath;
     public string PolicyKey => Info.Id;
     public string PolicyText => _vm.PolicyLabel(PolicyKey);
 
@@ -57,6 +58,7 @@ public sealed partial class CustomModuleItemVm : ITile
     public CustomModuleItemVm(MainViewModel vm, CustomModule source) { _vm = vm; Source = source; }
 
     public string Title => Source.App.Name;
+    public string? IconPath => _vm.Software.CachedIcon(Source);
     public string PolicyKey => ModulePolicy.AppKey(Source.App.Id);
     public string PolicyText => _vm.PolicyLabel(PolicyKey);
 
