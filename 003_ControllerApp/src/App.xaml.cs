@@ -83,7 +83,7 @@ public partial class App : System.Windows.Application
         var sig = SignatureVerifier.FromEmbedded();
         var modules = new ModuleService(paths, sig, NewHttp(), AppVersion);
         modules.EnforceLicense();
-        var profiles = new ProfileService(paths, modules, new SoftwareService(paths, NewHttp()), sig);
+        var profiles = new ProfileService(paths, modules, new SoftwareService(paths, NewHttp()) { Gate = modules.Gate }, sig);
         return (profiles, modules);
     }
 
@@ -302,7 +302,8 @@ public partial class App : System.Windows.Application
                 }
             }).GetAwaiter().GetResult();
         }
-        catch (Exception ex) when (ex is SignatureException or FeedException or InstallException or HttpRequestException or IOException or InvalidOperationException)
+        catch (Exception ex) when (ex is SignatureException or FeedException or InstallException or HttpRequestException or IOException or InvalidOperationException
+                                   or LicenseRequiredException)
         {
             lines.Add("FEHLER " + ex.Message);
             exit = 1;

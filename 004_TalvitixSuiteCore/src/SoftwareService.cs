@@ -16,7 +16,7 @@ public sealed class SoftwareService
     public SoftwareInstaller Installer { get; }
     public ControllerRole Role => _paths.Role;
 
-    /// <summary>Lizenzsperre für Katalog und Installation (die App setzt die der Module).</summary>
+    /// <summary>Lizenzsperre für die Installation (die App setzt die der Module).</summary>
     public LicenseGate Gate { get; set; } = LicenseGate.Open;
 
     private string? IconFile(SoftwareApp a, SoftwareStore s) =>
@@ -108,7 +108,6 @@ public sealed class SoftwareService
 
     public async Task<CustomLoadResult> LoadAsync(CancellationToken ct = default)
     {
-        Gate.Require("Das Laden der Softwarequellen");
         var modules = new List<CustomModule>();
         var errors = new List<string>();
         var snapshot = InstallDetector.Snapshot();

@@ -29,9 +29,8 @@ public class SoftwareTests
         var store = new SoftwareStore { Name = "Ordner", Location = Folder(env) };
         Assert.Throws<AccessDeniedException>(() => Software(env, modules, RoleKind.User).Stores.Save(store));
         sw.Stores.Save(store);
-        await Assert.ThrowsAsync<LicenseRequiredException>(() => sw.LoadAsync());
-        modules.License.Activate(env.License(DateTimeOffset.UtcNow.AddDays(30)));
-
+        // Reading catalogs installs nothing: it works while the licence gate is locked.
+        Assert.True(modules.Gate.IsLocked);
         var loaded = await sw.LoadAsync();
         Assert.Empty(loaded.Errors);
         var apps = loaded.Modules.ToDictionary(m => m.App.Id, m => m.App);
