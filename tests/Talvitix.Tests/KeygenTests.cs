@@ -1,3 +1,4 @@
+using MySqlConnector;
 using Talvitix.Keygen;
 using Talvitix.Suite.Core;
 using Xunit;
@@ -127,6 +128,33 @@ public sealed class KeygenTests : IAsyncLifetime
         Assert.Equal("Alle Plätze der Lizenz sind belegt.", await Refusal(async () => await db.AssignAsync(l, await Account(c))));
         Assert.Equal("Das Konto gehört zu einer anderen Firma als die Lizenz.", await Refusal(async () => await db.AssignAsync(l, await Account(await Company()))));
         Assert.Equal("Das Konto ist gesperrt.", await Refusal(() => db.AssignAsync(l, locked)));
+    }
+
+    [Fact]
+    public async Task Assignments_ArrivingTogetherTakeNoMoreSeatsThanTheLicenseHas()
+    {
+        var (c, l) = await CompanyWithLicense(seats: 1);
+        var accounts = new List<AccountRow>();
+        for (var i = 0; i < 8; i++) accounts.Add(await Account(c));
+        // A transaction of the test's own holds the licence's range of license_assignments, so that all
+        // eight calls are inside assign_license before the first one can insert.
+        await using var hold = new MySqlConnection(Cs);
+        await hold.OpenAsync();
+        await using var tx = await hold.BeginTransactionAsync();
+        var range = new MySqlCommand("SELECT * FROM license_assignments WHERE license_id = @l FOR UPDATE", hold, tx);
+        range.Parameters.AddWithValue("@l", l.Id);
+        await range.ExecuteNonQueryAsync();
+        var calls = accounts.Select(a => Task.Run(async () =>
+        {
+            try { await db.AssignAsync(l, a); return null; }
+            catch (KeygenException e) { return e.Message; }
+        })).ToList();
+        var busy = new MySqlCommand("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE COMMAND = 'Query' AND ID <> CONNECTION_ID()", hold, tx);
+        for (var i = 0; i < 500 && Convert.ToInt32(await busy.ExecuteScalarAsync()) < 8; i++) await Task.Delay(20);
+        await tx.CommitAsync();
+        var refused = await Task.WhenAll(calls);
+        Assert.Single(await db.HoldersAsync(l));
+        Assert.Equal(7, refused.Count(m => m == "Alle Plätze der Lizenz sind belegt."));
     }
 
     [Fact]
