@@ -336,7 +336,9 @@ public ObservableCollection<object> Modules { get; } = new();
     [RelayCommand]
     private void SaveSettings()
     {
-        Service.SaveSettings(new SuiteSettings { FeedLocation = FeedLocation.Trim() });
+        var settings = Service.Settings;
+        settings.FeedLocation = FeedLocation.Trim();
+        Service.SaveSettings(settings);
         // The refresh uses the feed location that was just saved.
         _ = RefreshAsync();
     }
