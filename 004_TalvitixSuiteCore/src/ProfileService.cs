@@ -242,8 +242,8 @@ public sealed class ProfileService
         var defs = _modules.List().ToDictionary(m => m.Id, m => (IReadOnlyList<SettingDef>)(m.Settings ?? new List<SettingDef>()));
         foreach (var (moduleId, values) in d.ModuleValues)
         {
-            // Nicht eingepackte Module bleiben unberührt
-            if (!d.ModuleIds.Contains(moduleId) || values.Count == 0)
+            // Nicht eingepackte und nicht angebotene Module bleiben unberührt
+            if (!d.ModuleIds.Contains(moduleId) && !d.OptionalModuleIds.Contains(moduleId) || values.Count == 0)
                 continue;
             if (!defs.TryGetValue(moduleId, out var fields) || fields.Count == 0)
                 throw new ProfileException($"Das Modul {moduleId} bietet keine Einstellungen an.");

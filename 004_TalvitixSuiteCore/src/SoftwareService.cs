@@ -73,7 +73,8 @@ public sealed class SoftwareService
     }
 
     public static bool IsFolder(SoftwareStore s) =>
-        !RemoteSource.IsHttp(s.Location) && !RemoteSource.IsFtp(s.Location);
+        !RemoteSource.IsHttp(s.Location) && !RemoteSource.IsFtp(s.Location)
+        && !s.Location.StartsWith("bms://", StringComparison.OrdinalIgnoreCase);
 
     private static string CatalogFile(SoftwareStore s) => Path.Combine(s.Location, "catalog.json");
 

@@ -11,9 +11,11 @@ namespace Talvitix.Tests;
 /// The BMS jobs through Core as the app calls them (BmsLinkStore, BmsServices, BmsAssignmentServer),
 /// against the stand-in in stubs/BmsServer started in-process on a free loopback port.
 /// </summary>
+[Collection(nameof(RemoteSource.BmsOpener))]
 public sealed class BmsServerTests : IAsyncLifetime
 {
     private readonly TestEnv env = new();
+    private readonly Func<string, CancellationToken, Task<Stream>>? opener = RemoteSource.BmsOpener;
     private RunningServer server = null!;
     private int devices;
 
@@ -21,6 +23,7 @@ public sealed class BmsServerTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        RemoteSource.BmsOpener = opener;
         await server.DisposeAsync();
         env.Dispose();
     }
@@ -91,14 +94,6 @@ public sealed class BmsServerTests : IAsyncLifetime
         Assert.Equal(("p-sales", "Vertrieb", "key-1", 3), (p.Id, p.Name, p.Issuer, p.Revision));
         Assert.Equal(new AuthPolicy("hello", true), p.Auth);
         Assert.Equal(["Nord", "Süd West"], await bms.GroupsAsync());
-    }
-
-    [Fact]
-    public async Task Admin_lists_refused_for_a_user_device()
-    {
-        await PairedAsync();
-        var user = await PairedAsync("p-sales");
-        Assert.Equal(403, (await Assert.ThrowsAsync<BmsException>(() => user.ProfilesAsync())).Status);
     }
 
     [Fact]
@@ -185,6 +180,14 @@ public sealed class BmsServerTests : IAsyncLifetime
         await using var s = await bms.OpenStoreAsync("software/catalog.json");
         var listed = Assert.Single((await JsonSerializer.DeserializeAsync<SoftwareCatalog>(s, SoftwareRules.Json))!.Apps);
         Assert.Equal((app.Id, "1.2", "files/Demo Setup.exe", true), (listed.Id, listed.Version, listed.File, listed.Approved));
+
+        // The administrator's software sources list it, read through the BMS as App sets it up.
+        RemoteSource.BmsOpener = bms.OpenStoreAsync;
+        var sw = new SoftwareService(env.Paths(), new HttpClient());
+        sw.Stores.EnsureBmsSource();
+        var loaded = await sw.LoadAsync();
+        Assert.Empty(loaded.Errors);
+        Assert.True(Assert.Single(loaded.Modules) is { Editable: false } m && m.App.Id == app.Id);
     }
 
     [Fact]

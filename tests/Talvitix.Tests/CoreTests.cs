@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Talvitix.Tests;
 
+[Collection(nameof(RemoteSource.BmsOpener))]
 public class CoreTests
 {
     [Fact]
@@ -82,9 +83,14 @@ public class CoreTests
     public async Task RemoteSource_BmsLocation_GoesThroughTheBmsOpener()
     {
         string? asked = null;
+        var old = RemoteSource.BmsOpener;
         RemoteSource.BmsOpener = (p, _) => { asked = p; return Task.FromResult<Stream>(new MemoryStream([1, 2])); };
-        await using var s = await RemoteSource.OpenReadAsync(new HttpClient(), BmsServices.SoftwareLocation, "catalog.json", default);
-        Assert.Equal("software/catalog.json", asked);
-        await Assert.ThrowsAsync<FeedException>(() => RemoteSource.OpenReadAsync(new HttpClient(), "bms://software", "../x", default));
+        try
+        {
+            await using var s = await RemoteSource.OpenReadAsync(new HttpClient(), BmsServices.SoftwareLocation, "catalog.json", default);
+            Assert.Equal("software/catalog.json", asked);
+            await Assert.ThrowsAsync<FeedException>(() => RemoteSource.OpenReadAsync(new HttpClient(), "bms://software", "../x", default));
+        }
+        finally { RemoteSource.BmsOpener = old; }
     }
 }

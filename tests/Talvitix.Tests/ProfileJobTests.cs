@@ -18,7 +18,9 @@ public class ProfileJobTests
         var feed = env.Dir("feed");
         var m = TestEnv.Package(feed, "demo-mod", "1.0.0");
         m.Settings = [new SettingDef { Key = "level", Label = "Stufe", Type = "int", Min = 1, Max = 5 }];
-        env.Feed(feed, 1, m, TestEnv.Package(feed, "other-mod", "1.0.0"));
+        var optional = TestEnv.Package(feed, "other-mod", "1.0.0");
+        optional.Settings = m.Settings;
+        env.Feed(feed, 1, m, optional);
         var modules = await env.Licensed(feed, "a");
         await modules.InstallOrUpdateAsync("demo-mod");
         var store = new SoftwareStore { Name = "Ordner", Location = env.Dir("software") };
@@ -80,10 +82,12 @@ public class ProfileJobTests
         using var env = new TestEnv();
         var (profiles, modules, feed, store, db) = await SourceMachine(env);
         var d = Draft(env, store, db);
+        d.ModuleValues["other-mod"] = new() { ["level"] = "2" };
         var data = profiles.Build(d);
         Assert.Equal(("anna@firma.de", feed, "1.0.0"), (data.User!.Email, data.Controller.Feed, data.Modules.Single().Version));
         Assert.Equal(d.LicenseKey, data.Controller.License);
         Assert.Equal("{\"level\":4}", data.ModuleSettings["demo-mod"].GetRawText());
+        Assert.Equal("{\"level\":2}", data.ModuleSettings["other-mod"].GetRawText());
         Assert.Equal(("geheim", null), (data.Workspace.Single().Secret, data.Workspace.Single().Resource.SecretProtected));
         Assert.Equal(["other-mod", "C:\\Daten", store.Id], data.OptionalModules.Append(data.AppSettings["tool"]["Pfad"]).Append(data.Stores.Single().Id));
 
@@ -154,34 +158,39 @@ public class ProfileJobTests
     {
         using var env = new TestEnv();
         // The password is kept under the machine scope of the DPAPI stand-in.
+        var oldMachineDir = Environment.GetEnvironmentVariable("TALVITIX_DPAPI_MACHINE_DIR");
         Environment.SetEnvironmentVariable("TALVITIX_DPAPI_MACHINE_DIR", env.Dir("dpapi-machine"));
-        var (path, info, data) = await Exported(env);
-        var modules = env.Modules(suite: "b");
-        var profiles = Profiles(env, modules, "b");
+        try
+        {
+            var (path, info, data) = await Exported(env);
+            var modules = env.Modules(suite: "b");
+            var profiles = Profiles(env, modules, "b");
 
-        var report = await profiles.StageAsync(path, data, info, Password, freshInstall: true);
-        // Off Windows no account resolves: a domain account is deferred (readable until it does).
-        Assert.Equal(StepStatus.Warning, report.Steps[^1].Status);
-        Assert.Equal("", modules.Settings.FeedLocation); // die Benutzerhälfte folgt beim Start des Kontos
-        var pending = profiles.PendingForCurrentUser()!;
-        Assert.Equal((data.ProfileId, info.IssuerFingerprint), (pending.ProfileId, pending.IssuerFingerprint));
-        Assert.DoesNotContain(Password, File.ReadAllText(env.Paths(suite: "b").PendingMeta));
-        var other = ProfileCodec.Open(ProfileFile.Load(path), Password, env.Verifier);
-        other.ProfileId = "anderes-profil";
-        Assert.Throws<ProfileException>(() => profiles.RequireSwitchAllowed(other, info, false, ApplyScope.MachineOnly));
+            var report = await profiles.StageAsync(path, data, info, Password, freshInstall: true);
+            // Off Windows no account resolves: a domain account is deferred (readable until it does).
+            Assert.Equal(StepStatus.Warning, report.Steps[^1].Status);
+            Assert.Equal("", modules.Settings.FeedLocation); // die Benutzerhälfte folgt beim Start des Kontos
+            var pending = profiles.PendingForCurrentUser()!;
+            Assert.Equal((data.ProfileId, info.IssuerFingerprint), (pending.ProfileId, pending.IssuerFingerprint));
+            Assert.DoesNotContain(Password, File.ReadAllText(env.Paths(suite: "b").PendingMeta));
+            var other = ProfileCodec.Open(ProfileFile.Load(path), Password, env.Verifier);
+            other.ProfileId = "anderes-profil";
+            Assert.Throws<ProfileException>(() => profiles.RequireSwitchAllowed(other, info, false, ApplyScope.MachineOnly));
 
-        var applied = await profiles.ApplyPendingAsync();
-        Assert.True(applied.Success, string.Join("\n", applied.Steps));
-        Assert.Equal("1.0.0", modules.List().Single(m => m.Id == "demo-mod").InstalledVersion);
-        Assert.NotNull(profiles.Applied());
-        Assert.Null(profiles.PendingForCurrentUser());
-        await Assert.ThrowsAsync<ProfileException>(() => profiles.ApplyPendingAsync());
+            var applied = await profiles.ApplyPendingAsync();
+            Assert.True(applied.Success, string.Join("\n", applied.Steps));
+            Assert.Equal("1.0.0", modules.List().Single(m => m.Id == "demo-mod").InstalledVersion);
+            Assert.NotNull(profiles.Applied());
+            Assert.Null(profiles.PendingForCurrentUser());
+            await Assert.ThrowsAsync<ProfileException>(() => profiles.ApplyPendingAsync());
 
-        // A local account that does not resolve, and a profile without an account, are not staged.
-        data.User!.AccountKind = "local";
-        Assert.Contains("existiert nicht", (await profiles.StageAsync(path, data, info, Password, freshInstall: true)).Steps[^1].Detail);
-        data.User = null;
-        Assert.Contains("kein Windows-Konto", (await profiles.StageAsync(path, data, info, Password, freshInstall: true)).Steps[^1].Detail);
+            // A local account that does not resolve, and a profile without an account, are not staged.
+            data.User!.AccountKind = "local";
+            Assert.Contains("existiert nicht", (await profiles.StageAsync(path, data, info, Password, freshInstall: true)).Steps[^1].Detail);
+            data.User = null;
+            Assert.Contains("kein Windows-Konto", (await profiles.StageAsync(path, data, info, Password, freshInstall: true)).Steps[^1].Detail);
+        }
+        finally { Environment.SetEnvironmentVariable("TALVITIX_DPAPI_MACHINE_DIR", oldMachineDir); }
     }
 
     [Fact]
