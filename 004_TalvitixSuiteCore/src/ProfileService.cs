@@ -332,7 +332,7 @@ public sealed class ProfileService
             return true;
         }
         catch (Exception e) when (e is HttpRequestException or IOException or TimeoutException
-                                  or InvalidOperationException or DbException)
+                                  or InvalidOperationException or DbException or Talvitix.Bms.BmsException)
         {
             return false;
         }
@@ -353,7 +353,8 @@ public sealed class ProfileService
             // The assignments are saved before the e-mail check below. A missing e-mail therefore
             // still leaves saved assignments but produces no profile.
             try { await assignments.SaveProfileAsync(d.LicenseKey!.Trim(), d.Id, d.Name, AssignmentsOf(d), ct); }
-            catch (Exception e) when (e is IOException or TimeoutException or InvalidOperationException or DbException)
+            catch (Exception e) when (e is IOException or TimeoutException or InvalidOperationException or DbException
+                                           or Talvitix.Bms.BmsException)
             {
                 throw new ProfileException("Die Modulzuordnung konnte nicht in der Datenbank gespeichert werden: " + e.Message);
             }

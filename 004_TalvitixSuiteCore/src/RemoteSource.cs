@@ -68,7 +68,9 @@ public static class RemoteSource
             // As with FTP, the path is handed on as text, so ".." is refused.
             if (relative.Contains("..")) throw new FeedException("Ungültiger Pfad.");
             var opener = BmsOpener ?? throw new FeedException("Keine Verbindung zum BMS eingerichtet.");
-            return await opener(location["bms://".Length..].Trim('/') + "/" + relative.TrimStart('/'), ct);
+            // A BMS failure is handed on as the other remote sources' failures are.
+            try { return await opener(location["bms://".Length..].Trim('/') + "/" + relative.TrimStart('/'), ct); }
+            catch (Talvitix.Bms.BmsException e) { throw new FeedException(e.Message); }
         }
 
         // The combined path is normalised and must still start with the normalised location;

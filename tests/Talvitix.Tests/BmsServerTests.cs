@@ -191,6 +191,37 @@ public sealed class BmsServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Unreachable_bms_keeps_the_policy_and_the_other_software_sources()
+    {
+        var store = await PairedStoreAsync();
+        var bms = new BmsServices(store);
+        await bms.PublishInstallerAsync(TempFile("Demo Setup.exe", 4096), a => a);
+        RemoteSource.BmsOpener = bms.OpenStoreAsync;
+        var modules = env.Modules();
+        var sw = new SoftwareService(env.Paths(), new HttpClient());
+        sw.Stores.EnsureBmsSource();
+        var folder = env.Dir("software");
+        File.WriteAllBytes(Path.Combine(folder, "plain.exe"), "MZ plain"u8.ToArray());
+        sw.Stores.Save(new SoftwareStore { Name = "Ordner", Location = folder });
+        var profiles = new ProfileService(env.Paths(), modules, sw, env.Verifier);
+        File.WriteAllText(Path.Combine(env.Paths().Root, "applied-profile.json"),
+            JsonSerializer.Serialize(new AppliedProfile("Vertrieb", 1, "fp", DateTimeOffset.Now, true, "p-sales"), ProfileCodec.Json));
+        var policy = new BmsAssignmentServer(store);
+        await policy.SaveProfileAsync("", "p-sales", "Vertrieb", [new ModuleAssignment("crm", "required")]);
+        Assert.True(await profiles.RefreshPolicyAsync(policy));
+        Assert.Equal(2, (await sw.LoadAsync()).Modules.Count);
+
+        // Restarted, the stand-in has a new certificate that no longer matches the pairing.
+        await server.DisposeAsync();
+        server = await BmsStandIn.StartAsync(new Uri(server.Url).Port);
+        Assert.False(await profiles.RefreshPolicyAsync(policy));
+        Assert.Equal("crm", Assert.Single(modules.Policy.Load()!.Items).Key);
+        var loaded = await sw.LoadAsync();
+        Assert.Equal("plain", Assert.Single(loaded.Modules).App.Id);
+        Assert.Contains("Zertifikat", Assert.Single(loaded.Errors));
+    }
+
+    [Fact]
     public async Task Assignment_server_save_update_get_and_list()
     {
         var srv = new BmsAssignmentServer(await PairedStoreAsync());
