@@ -391,7 +391,11 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         headerRow.Children.Add(block.Header);
         stack.Children.Add(headerRow);
         stack.Children.Add(block.Settings);
-        ModulePanel.Children.Add(new Border
+        ModulePanel.Children.Add(Card(stack));
+    }
+
+    /// <summary>The framed block of one module or program.</summary>
+    private Border Card(StackPanel stack) => new Border
         {
             Padding = new Thickness(12, 8, 12, 8),
             Margin = new Thickness(0, 0, 0, 8),
@@ -400,8 +404,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
             BorderBrush = (System.Windows.Media.Brush)FindResource("ControlStrokeColorDefaultBrush"),
             Background = (System.Windows.Media.Brush)FindResource("ControlFillColorDefaultBrush"),
             Child = stack
-        });
-    }
+        };
 
     /// <summary>Oberfläche einer App aus einem Store: Aufnahme-Schalter, Titel und Einstellungen.</summary>
     private void AddApp(CustomModule m)
@@ -447,16 +450,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         var stack = new StackPanel { Margin = new Thickness(0, 0, 0, 4) };
         stack.Children.Add(headerRow);
         stack.Children.Add(row.Settings);
-        AppPanel.Children.Add(new Border
-        {
-            Padding = new Thickness(12, 8, 12, 8),
-            Margin = new Thickness(0, 0, 0, 8),
-            CornerRadius = new System.Windows.CornerRadius(6),
-            BorderThickness = new Thickness(1),
-            BorderBrush = (System.Windows.Media.Brush)FindResource("ControlStrokeColorDefaultBrush"),
-            Background = (System.Windows.Media.Brush)FindResource("ControlFillColorDefaultBrush"),
-            Child = stack
-        });
+        AppPanel.Children.Add(Card(stack));
     }
 
     /// <summary>Dreifach-Schalter für die Aufnahme eines Moduls im Profil.</summary>
