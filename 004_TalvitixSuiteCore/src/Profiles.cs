@@ -388,8 +388,8 @@ public sealed class ProfileSigner
 
         var ecdsa = ECDsa.Create(ECCurve.NamedCurves.nistP256);
 
-        // If the stored key cannot be unprotected, for example under another Windows user, a new
-        // key is created and overwrites the file. The issuer fingerprint then changes.
+        // If the stored key cannot be unprotected, for example under another Windows user, the
+        // file is kept and signing is refused: a new key would change the issuer fingerprint.
         if (File.Exists(KeyFile))
         {
             try
@@ -399,7 +399,11 @@ public sealed class ProfileSigner
                                             DataProtectionScope.CurrentUser), out _);
                 return ecdsa;
             }
-            catch (CryptographicException) { /* fall through and regenerate */ }
+            catch (CryptographicException)
+            {
+                throw new ProfileException("Der Signaturschlüssel der Profile (" + KeyFile + ") lässt sich unter diesem Windows-Konto nicht öffnen. " +
+                                           "Er wird nicht ersetzt, damit die Aussteller-Kennung erhalten bleibt.");
+            }
         }
         File.WriteAllBytes(KeyFile,
             ProtectedData.Protect(ecdsa.ExportPkcs8PrivateKey(), null,

@@ -120,6 +120,13 @@ public class ProfileJobTests
         Assert.Contains("Lizenzserver", (await Assert.ThrowsAsync<ProfileException>(() => profiles.ExportAsync(Draft(env, store, db), path, Password, null))).Message);
         Assert.Throws<ProfileException>(() => profiles.Export(Draft(env, store, db), path, "zu-kurz"));
         Assert.Throws<ProfileException>(() => profiles.Export(new ProfileDraft { Name = "Vorlage", IsTemplate = true }, path, Password));
+        // A signing key that cannot be opened is kept, not replaced by a new one.
+        var keyFile = Path.Combine(env.Paths(suite: "a").Root, "profile-signing.key");
+        var key = File.ReadAllBytes(keyFile);
+        key[^1] ^= 1;
+        File.WriteAllBytes(keyFile, key);
+        Assert.Throws<ProfileException>(() => profiles.Export(Draft(env, store, db), path, Password));
+        Assert.Equal(key, File.ReadAllBytes(keyFile));
     }
 
     [Fact]
