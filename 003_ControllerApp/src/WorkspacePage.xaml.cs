@@ -61,7 +61,8 @@ public partial class WorkspacePage : Page
         var dlg = new ResourceDialog(vm?.Resource, App.Ws.ModuleChoices()) { Owner = Window.GetWindow(this) };
         if (dlg.ShowDialog() != true) return;
 
-        App.Ws.Save(dlg.Result!, dlg.Secret);
+        try { App.Ws.Save(dlg.Result!, dlg.Secret); }
+        catch (System.Text.Json.JsonException ex) { Damaged(ex); return; }
         // Save reloads and replaces every item, so the new item is looked up by Id, and only an
         // enabled one is tested.
         var saved = App.Ws.Items.FirstOrDefault(i => i.Resource.Id == dlg.Result!.Id);
@@ -73,6 +74,14 @@ public partial class WorkspacePage : Page
         if (((FrameworkElement)sender).Tag is not ResourceItemVm vm) return;
         if (MessageBox.Show($"Verbindung „{vm.Title}“ entfernen? Module können sie danach nicht mehr abrufen.",
                 "Arbeitsumgebung", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-            App.Ws.Delete(vm.Resource);
+        {
+            try { App.Ws.Delete(vm.Resource); }
+            catch (System.Text.Json.JsonException ex) { Damaged(ex); }
+        }
     }
+
+    // The store refuses to write over a workspace file it cannot read.
+    private static void Damaged(Exception ex) =>
+        MessageBox.Show("Die gespeicherten Verbindungen (workspace.json) sind beschädigt und werden nicht überschrieben: " + ex.Message,
+            "Arbeitsumgebung", MessageBoxButton.OK, MessageBoxImage.Warning);
 }

@@ -73,6 +73,12 @@ public sealed class WorkspaceStore
         catch (JsonException) { return new List<WorkspaceResource>(); }
     }
 
+    // Save and Delete read without Load's fallback: a damaged file throws instead of being
+    // overwritten with only the one entry.
+    List<WorkspaceResource> Stored() => File.Exists(File_)
+        ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), J) ?? new()
+        : new();
+
     /// <summary>
     /// Speichert eine Arbeitsumgebung. <paramref name="secret"/> null lässt den vorhandenen
     /// Wert unverändert, ein leerer String entfernt ihn.
@@ -82,7 +88,7 @@ public sealed class WorkspaceStore
         // The admin check comes before any read or write, so a refused call leaves the file
         // untouched.
         paths.Role.RequireAdmin("Die Arbeitsumgebung zu ändern");
-        var all = Load().ToList();
+        var all = Stored();
         var existing = all.FirstOrDefault(x => x.Id == r.Id);
         // Null keeps the stored secret of the same Id, an empty string clears it; a new Id with
         // null gets no secret.
@@ -101,7 +107,7 @@ public sealed class WorkspaceStore
     /// <summary>
     /// Deleting an unknown Id still rewrites the file with the same entries.
     /// </summary>
-    public void Delete(string id) { paths.Role.RequireAdmin("Die Arbeitsumgebung zu ändern"); Write(Load().Where(r => r.Id != id).ToList()); }
+    public void Delete(string id) { paths.Role.RequireAdmin("Die Arbeitsumgebung zu ändern"); Write(Stored().Where(r => r.Id != id).ToList()); }
 
     /// <summary>Geheimwert einer Umgebung - null wenn keiner hinterlegt ist oder nicht entschlüsselt werden kann.</summary>
     public string GetSecret(WorkspaceResource r)

@@ -35,6 +35,13 @@ public class WorkspaceTests
         Assert.Throws<AccessDeniedException>(() => user.Delete(db.Id));
         ws.Delete(db.Id);
         Assert.Equal([siem.Id], ws.Load().Select(r => r.Id));
+
+        // A damaged file is not overwritten with what a save or delete would leave.
+        var file = Path.Combine(env.Paths().Root, "workspace.json");
+        File.WriteAllText(file, "[{\"name\":");
+        Assert.Throws<System.Text.Json.JsonException>(() => ws.Save(edit, null!));
+        Assert.Throws<System.Text.Json.JsonException>(() => ws.Delete(siem.Id));
+        Assert.Equal("[{\"name\":", File.ReadAllText(file));
     }
 
     [Fact]
