@@ -59,6 +59,8 @@ public static class RemoteSource
             // the body is buffered, leaving the size limit to the caller.
             var r = await http.GetAsync(new Uri(new Uri(location.TrimEnd('/') + "/"), relative),
                         HttpCompletionOption.ResponseHeadersRead, ct);
+            // An error status releases the response, and with it the connection, before it throws.
+            if (!r.IsSuccessStatusCode) r.Dispose();
             r.EnsureSuccessStatusCode();
             return await r.Content.ReadAsStreamAsync(ct);
         }
@@ -73,10 +75,11 @@ public static class RemoteSource
             catch (Talvitix.Bms.BmsException e) { throw new FeedException(e.Message); }
         }
 
-        // The combined path is normalised and must still start with the normalised location;
-        // otherwise the relative part led outside the source.
+        // The combined path is normalised and must still start with the normalised location and a
+        // separator; otherwise the relative part led outside the source (also into a sibling
+        // folder whose name begins with the source's name).
         var full = Path.GetFullPath(Path.Combine(location, relative));
-        if (!full.StartsWith(Path.GetFullPath(location), StringComparison.OrdinalIgnoreCase))
+        if (!full.StartsWith(Path.GetFullPath(location + Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             throw new FeedException("Ungültiger Pfad.");
         return File.OpenRead(full);
     }

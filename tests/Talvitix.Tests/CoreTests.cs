@@ -80,8 +80,13 @@ public class CoreTests
     }
 
     [Fact]
-    public async Task RemoteSource_BmsLocation_GoesThroughTheBmsOpener()
+    public async Task RemoteSource_BmsLocation_GoesThroughTheBmsOpener_FolderPathsStayInside()
     {
+        // A folder source: a path into a sibling folder whose name begins with the source's is refused.
+        using var env = new TestEnv();
+        File.WriteAllText(Path.Combine(env.Dir("feed-old"), "feed.json"), "{}");
+        await Assert.ThrowsAsync<FeedException>(() => RemoteSource.OpenReadAsync(new HttpClient(), env.Dir("feed"), "../feed-old/feed.json", default));
+
         string? asked = null;
         var old = RemoteSource.BmsOpener;
         RemoteSource.BmsOpener = (p, _) => { asked = p; return Task.FromResult<Stream>(new MemoryStream([1, 2])); };
