@@ -30,10 +30,10 @@ public sealed class BmsAssignmentServer(BmsLinkStore store) : IAssignmentServer
             new ProfileModulesSave(name, items.Select(i => new ModuleItem(i.Key, i.Mode)).ToList()), ct);
     }
 
-    /// <summary>Ändert ein bestehendes Profil, ohne den Namen anzugeben. <paramref name="profileUid"/> ist hier die Profilkennung.</summary>
-    public Task UpdateProfileAsync(string profileUid,
+    /// <summary>Ändert ein bestehendes Profil, ohne den Namen anzugeben: der Name am BMS bleibt. <paramref name="profileUid"/> ist hier die Profilkennung.</summary>
+    public async Task UpdateProfileAsync(string profileUid,
         IReadOnlyList<ModuleAssignment> items, CancellationToken ct = default)
-        => SaveProfileAsync("", profileUid, profileUid, items, ct);
+        => await SaveProfileAsync("", profileUid, (await GetByProfileAsync(profileUid, ct))?.ProfileName ?? profileUid, items, ct);
 
     public async Task<AssignmentSet?> GetByProfileAsync(string profileUid, CancellationToken ct = default)
     {

@@ -144,9 +144,7 @@ public static class BmsStandIn
             api.MapPut("/admin/profile-modules/{id}", (string id, HttpContext x) =>
             {
                 var r = Body<ProfileModulesSave>(x);
-                // BmsAssignmentServer.UpdateProfileAsync sends the id as name: the stored name stays.
-                var name = r.Name == id && modules.TryGetValue(id, out var old) ? old.Name : r.Name;
-                modules[id] = new ProfileModules(id, name, r.Items);
+                modules[id] = new ProfileModules(id, r.Name, r.Items);
                 return Results.Ok();
             });
 
