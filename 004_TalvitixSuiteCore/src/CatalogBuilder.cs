@@ -77,7 +77,7 @@ public static partial class CatalogBuilder
                 Refresh(app, full, isMsi, keepCustom: false);
                 // The id is built from the name: lowercase, every run of other characters becomes
                 // "-", ends trimmed, e.g. "Foo Bar 2.0" gives "foo-bar-2-0".
-                app.Id = UniqueId(apps, NonId().Replace(app.Name.ToLowerInvariant(), "-").Trim('-'));
+                app.Id = UniqueId(apps, NonId().Replace(app.Name.ToLowerInvariant(), "-").Trim('-'), existing.Apps);
                 added++;
             }
             apps.Add(app);
@@ -109,15 +109,15 @@ public static partial class CatalogBuilder
         File.Move(tmp, path, overwrite: true);
     }
 
-    private static string UniqueId(List<SoftwareApp> apps, string id)
+    private static string UniqueId(List<SoftwareApp> apps, string id, IEnumerable<SoftwareApp> existing)
     {
         // Ids the rules reject, including an empty one, fall back to "programm-" plus the entry's
         // position, e.g. "programm-4".
         if (!SoftwareRules.IsValidId(id)) id = "programm-" + (apps.Count + 1);
         var candidate = id;
-        // Only entries already in this scan are checked, so the first entry with a given id keeps
-        // it and later ones get "-2", "-3".
-        for (int n = 2; apps.Any(a => a.Id == candidate); n++) candidate = $"{id}-{n}";
+        // Entries already in this scan and those of the existing catalog are checked, so an entry
+        // keeps its id and a later new one with the same name gets "-2", "-3".
+        for (int n = 2; apps.Concat(existing).Any(a => a.Id == candidate); n++) candidate = $"{id}-{n}";
         return candidate;
     }
 

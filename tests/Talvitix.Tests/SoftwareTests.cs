@@ -52,6 +52,9 @@ public class SoftwareTests
         // A replaced installer loses its approval on the next load.
         File.WriteAllBytes(Path.Combine(store.Location, "plain.exe"), "MZ other plain"u8.ToArray());
         Assert.False((await sw.LoadAsync()).Modules.Single(m => m.App.Id == "plain").App.Approved);
+        // A new installer named like an existing entry gets its own id, even when it is scanned first.
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(store.Location, "a")).FullName, "plain.exe"), "MZ plain"u8.ToArray());
+        Assert.Equal(["nsis-setup", "paket", "plain", "plain-2"], (await sw.LoadAsync()).Modules.Select(m => m.App.Id).Order());
 
         Assert.True(sw.Stores.EnsureBmsSource());
         Assert.False(sw.Stores.EnsureBmsSource());
