@@ -233,7 +233,8 @@ public sealed class BmsClient : IDisposable
             throw new BmsException("Das Zertifikat des Servers passt nicht zum Verbindungscode. Verbindung abgebrochen.");
         }
         catch (HttpRequestException ex) { throw new BmsException("Server nicht erreichbar: " + ex.Message); }
-        catch (TaskCanceledException) { throw new BmsException("Zeitüberschreitung: der Server antwortet nicht."); }
+        // Only the client's own timeout is a server failure; a cancellation by the caller stays one.
+        catch (TaskCanceledException ex) when (ex.InnerException is TimeoutException) { throw new BmsException("Zeitüberschreitung: der Server antwortet nicht."); }
     }
 
     private static async Task Check(HttpResponseMessage resp, CancellationToken ct)

@@ -58,6 +58,8 @@ public sealed class BmsServerTests : IAsyncLifetime
         Assert.Equal((server.Url, server.Fingerprint, "BMS Stand-in"), (link.Url, link.Fingerprint, link.ServerName));
         var me = await store.CheckAsync();
         Assert.Equal(link.ClientId, me.ClientId);
+        // A cancellation by the caller is not reported as a server timeout.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.CheckAsync(new CancellationToken(true)));
         Assert.NotNull(store.Load().LastOk);
     }
 
