@@ -62,7 +62,8 @@ public static class Authenticode
             pcwszFilePath = path
         };
         // WintrustData holds only a pointer to the file info, so the struct is copied to unmanaged
-        // memory. The finally block releases that memory on every path.
+        // memory. The finally block releases that memory, and the path string copied with it, on
+        // every path.
         var pFile = Marshal.AllocHGlobal(Marshal.SizeOf<WintrustFileInfo>());
         try
         {
@@ -92,6 +93,7 @@ public static class Authenticode
         }
         finally
         {
+            Marshal.DestroyStructure<WintrustFileInfo>(pFile);
             Marshal.FreeHGlobal(pFile);
         }
     }

@@ -56,7 +56,8 @@ public static class ResourceTester
             await tcp.ConnectAsync(r.Host, r.Port, ct).AsTask().WaitAsync(Timeout, ct);
             return new TestResult(true, $"{r.Host}:{r.Port} erreichbar.");
         }
-        catch (TimeoutException)
+        // HttpClient reports its own timeout as a cancellation with a TimeoutException inside.
+        catch (Exception e) when (e is TimeoutException or TaskCanceledException { InnerException: TimeoutException })
         {
             return new TestResult(false, "Zeitüberschreitung: keine Antwort.");
         }

@@ -57,7 +57,9 @@ public sealed class SuiteBroker : IDisposable
             // Start is idempotent: a second call while running does nothing.
             if (_cts is not null) return;
             _cts = new CancellationTokenSource();
-            Task.Run(() => AcceptLoopAsync(_cts.Token));
+            // The token is taken here: Dispose may null _cts before the task runs.
+            var token = _cts.Token;
+            Task.Run(() => AcceptLoopAsync(token));
         }
     }
 
