@@ -12,6 +12,7 @@ public partial class AssignmentsWindow : FluentWindow
     private readonly IReadOnlyList<(string Key, string Title)> _all;
     private readonly List<Row> _rows = new();
     private IReadOnlyList<AssignmentSet> _sets = Array.Empty<AssignmentSet>();
+    private string? _shown;
 
     public AssignmentsWindow(IAssignmentServer server, IReadOnlyList<(string Key, string Title)> all, string? preselectCustomerNo)
     {
@@ -32,7 +33,7 @@ public partial class AssignmentsWindow : FluentWindow
             CompanyBox.SelectedItem = CompanyBox.ItemsSource.Cast<CompanyItem>().FirstOrDefault(c => c.C.CustomerNo == customerNo)
                                       ?? CompanyBox.ItemsSource.Cast<CompanyItem>().FirstOrDefault();
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException)
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException or Talvitix.Bms.BmsException)
         {
             Say("Server nicht erreichbar: " + ex.Message, false);
         }
@@ -43,9 +44,11 @@ public partial class AssignmentsWindow : FluentWindow
         if (CompanyBox.SelectedItem is not CompanyItem c) return;
         try
         {
+            // A reload keeps the selected profile; otherwise the first one is selected.
+            var keep = (ProfileBox.SelectedItem as AssignmentSet)?.ProfileUid;
             _sets = await _server.GetByCustomerAsync(c.C.CustomerNo);
             ProfileBox.ItemsSource = _sets.ToList();
-            ProfileBox.SelectedIndex = _sets.Count > 0 ? 0 : -1;
+            ProfileBox.SelectedIndex = _sets.Count > 0 ? Math.Max(0, _sets.ToList().FindIndex(s => s.ProfileUid == keep)) : -1;
 
             // A module counts as required in the summary if any profile marks it required. For
             // example, "x" optional in one profile and required in another shows as required.
@@ -64,7 +67,7 @@ public partial class AssignmentsWindow : FluentWindow
                 SaveBtn.IsEnabled = false;
             }
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException)
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException or Talvitix.Bms.BmsException)
         {
             Say("Server nicht erreichbar: " + ex.Message, false);
         }
@@ -101,9 +104,11 @@ public partial class AssignmentsWindow : FluentWindow
             Rows.Children.Add(panel);
             _rows.Add(new Row(key, title, mode));
         }
-        // Save is enabled only once rows exist for a selected profile.
+        // Save is enabled only once rows exist for a selected profile. The status is cleared only
+        // for another profile, so a reload after saving keeps its message.
         SaveBtn.IsEnabled = true;
-        Status.Text = "";
+        if (set.ProfileUid != _shown) Status.Text = "";
+        _shown = set.ProfileUid;
     }
 
     private static readonly string[] Names = { "Nicht zugeordnet", "Optional", "Pflicht" };
@@ -121,12 +126,11 @@ public partial class AssignmentsWindow : FluentWindow
         {
             await _server.UpdateProfileAsync(set.ProfileUid, items);
             Say($"Gespeichert: {items.Count} Zuordnung(en) für „{set.ProfileName}“.", true);
-            // Reloads the profiles so the summary shows the saved state. This resets the profile
-            // selection to the first entry, which rebuilds the rows and clears the status text
-            // just set.
+            // Reloads the profiles so the summary shows the saved state; the saved profile stays
+            // selected and the status text just set stays.
             Company_Changed(this, null!);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException)
+        catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException or Talvitix.Bms.BmsException)
         {
             Say("Speichern fehlgeschlagen: " + ex.Message, false);
         }

@@ -216,7 +216,11 @@ public ObservableCollection<object> Modules { get; } = new();
             }
             Reload(force: true);
         }
-        catch (Exception ex) when (ex is IOException or InvalidOperationException) { }
+        catch (Exception ex) when (ex is IOException or InvalidOperationException)
+        {
+            ErrorText = ex.Message;
+            HasError = true;
+        }
     }
 
     private string _lastSig = "";

@@ -504,8 +504,8 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
     private async Task<bool> CheckLicenseAsync()
     {
         // The draft is refreshed from the form first, so the check sees the key and user data
-        // currently on screen.
-        Collect();
+        // currently on screen; a form that does not collect is not checked.
+        if (!Collect()) return false;
         SetMsg(LicStatus, "Prüfe …", true);
         // VerifyLicenseAsync receives the draft as Collect just filled it, so the key checked is
         // the trimmed text from LicKey; a null _server is passed through unchanged.

@@ -138,8 +138,9 @@ namespace Controller.App
 
                 try
                 {
-                    // The template is saved without reloading the list.
+                    // The list is reloaded so the new template appears there.
                     App.Pr.SaveDraft(tpl);
+                    _vm.Reload();
                     Info($"Vorlage „{tpl.Name}“ gespeichert. Sie erscheint in der Liste und im Profil-Designer unter „Vorlage übernehmen“.");
                 }
                 catch (Exception ex) when (ex is ProfileException or AccessDeniedException)

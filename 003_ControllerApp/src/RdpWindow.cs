@@ -94,9 +94,10 @@ public sealed class RdpWindow : FluentWindow
             };
             core.NavigationStarting += (_, e) =>
             {
-                // A prefix test: the origin must be followed by a path or nothing for the match to
-                // mean the same host.
-                if (!e.Uri.StartsWith(origin, StringComparison.OrdinalIgnoreCase)) e.Cancel = true;
+                // The target's own scheme, user info, host and port must equal the origin; a text
+                // prefix would also pass a longer host name or an address with user info.
+                if (!Uri.TryCreate(e.Uri, UriKind.Absolute, out var target)
+                    || !string.Equals(target.GetLeftPart(UriPartial.Authority), origin, StringComparison.OrdinalIgnoreCase)) e.Cancel = true;
             };
             // Popups are swallowed, so no second browser window ever opens.
             core.NewWindowRequested += (_, e) => e.Handled = true;

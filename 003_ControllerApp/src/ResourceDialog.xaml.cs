@@ -192,15 +192,17 @@ public partial class ResourceDialog
 
     private void Save_Click(object sender, RoutedEventArgs e)
     {
-        // Read has already written the fields into _res by the time the confirmation below is
-        // shown.
-        if (Read(_res) is { } error) { Show(error, false); return; }
+        // The fields are read into a copy first; _res is written only once the save goes ahead, so
+        // a refused or cancelled save leaves the caller's entry unchanged.
+        var probe = new WorkspaceResource { Id = _res.Id };
+        if (Read(probe) is { } error) { Show(error, false); return; }
         // An empty module list is allowed, but only after an explicit Yes.
-        if (AllBox.IsChecked != true && _res.Modules.Count == 0 &&
+        if (AllBox.IsChecked != true && probe.Modules.Count == 0 &&
             System.Windows.MessageBox.Show("Es ist kein Modul ausgewählt. Die Verbindung wird dann keinem Modul bereitgestellt. Trotzdem speichern?",
                 "Arbeitsumgebung", System.Windows.MessageBoxButton.YesNo,
                 System.Windows.MessageBoxImage.Question) != System.Windows.MessageBoxResult.Yes)
             return;
+        Read(_res);
         DialogResult = true;
     }
 }
