@@ -66,15 +66,13 @@ public sealed class WorkspaceStore
     {
         try
         {
-            return File.Exists(File_)
-                ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), J) ?? new()
-                : new();
+            return Stored();
         }
         catch (JsonException) { return new List<WorkspaceResource>(); }
     }
 
-    // Save and Delete read without Load's fallback: a damaged file throws instead of being
-    // overwritten with only the one entry.
+    // Save and Delete read without Load's fallback (an empty list for a damaged file): a damaged
+    // file throws instead of being overwritten with only the one entry.
     List<WorkspaceResource> Stored() => File.Exists(File_)
         ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), J) ?? new()
         : new();
