@@ -1,6 +1,5 @@
 namespace Talvitix.Bms;
 
-using System.Net.Http;
 using System.Collections.Generic;
 
 /// <summary>Modulauswahl eines Berechtigungsprofils.</summary>

@@ -1,5 +1,3 @@
-using System.Net.Http;
-
 namespace Talvitix.Bms;
 
 /// <summary>WebAuthn-Signatur-Fertigstellung.</summary>
