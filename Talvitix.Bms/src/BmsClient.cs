@@ -201,10 +201,10 @@ public sealed class BmsClient : IDisposable
         var ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var nonce = Json.B64Url(RandomNumberGenerator.GetBytes(16));
         using var req = new HttpRequestMessage(method, rel);
-        req.Headers.Add("X-Bms-Client", _id.ClientId);
-        req.Headers.Add("X-Bms-Time", ts.ToString());
-        req.Headers.Add("X-Bms-Nonce", nonce);
-        req.Headers.Add("X-Bms-Signature",
+        req.Headers.Add(RequestSigning.ClientHeader, _id.ClientId);
+        req.Headers.Add(RequestSigning.TimeHeader, ts.ToString());
+        req.Headers.Add(RequestSigning.NonceHeader, nonce);
+        req.Headers.Add(RequestSigning.SignatureHeader,
             RequestSigning.Sign(_key, RequestSigning.Canonical(method.Method, absolutePath, ts, nonce, body)));
         if (body.Length > 0)
             req.Content = new ByteArrayContent(body) { Headers = { ContentType = new MediaTypeHeaderValue("application/json") } };

@@ -6,10 +6,10 @@ namespace Talvitix.Bms;
 
 public static class RequestSigning
 {
-    public const string HClient = "X-Bms-Client";
-    public const string HTime = "X-Bms-Time";
-    public const string HNonce = "X-Bms-Nonce";
-    public const string HSignature = "X-Bms-Signature";
+    public const string ClientHeader = "X-Bms-Client";
+    public const string TimeHeader = "X-Bms-Time";
+    public const string NonceHeader = "X-Bms-Nonce";
+    public const string SignatureHeader = "X-Bms-Signature";
 
     public static readonly TimeSpan MaxSkew = TimeSpan.FromMinutes(2);
 

@@ -320,14 +320,14 @@ public static class BmsStandIn
         private Client? Authenticate(HttpContext x, byte[] body)
         {
             var h = x.Request.Headers;
-            if (!clients.TryGetValue(h[RequestSigning.HClient].ToString(), out var c)
-                || !long.TryParse(h[RequestSigning.HTime], out var time)) return null;
+            if (!clients.TryGetValue(h[RequestSigning.ClientHeader].ToString(), out var c)
+                || !long.TryParse(h[RequestSigning.TimeHeader], out var time)) return null;
             var now = DateTimeOffset.UtcNow;
             if (Math.Abs(now.ToUnixTimeSeconds() - time) > RequestSigning.MaxSkew.TotalSeconds) return null;
             foreach (var old in nonces.Where(n => n.Value < now - 2 * RequestSigning.MaxSkew).Select(n => n.Key).ToList())
                 nonces.Remove(old);
-            var nonce = h[RequestSigning.HNonce].ToString();
-            var sig = h[RequestSigning.HSignature].ToString();
+            var nonce = h[RequestSigning.NonceHeader].ToString();
+            var sig = h[RequestSigning.SignatureHeader].ToString();
             // The client signs the path as it wrote it: escaped parts (ids, group names) as sent,
             // others (store paths) as they read decoded.
             string[] forms = [x.Features.Get<IHttpRequestFeature>()!.RawTarget, x.Request.Path.Value + x.Request.QueryString];
