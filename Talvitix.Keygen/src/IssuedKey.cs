@@ -11,7 +11,7 @@ public sealed record IssuedKey(string Token, LicensePayload Payload, string Sign
 
 /// <summary>
 /// Baut aus Firma und Lizenzstelle die geprüfte Nutzlast und signiert sie. Core hält keine Signatur-
-/// Logik – die liegt geteilt in <c>Controller.Core.LicenseToken</c>.
+/// Logik – die liegt geteilt in <see cref="LicenseToken"/>.
 /// </summary>
 public static class LicenseIssuer
 {
