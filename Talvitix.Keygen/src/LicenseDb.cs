@@ -14,8 +14,6 @@ public sealed partial class LicenseDb(string connectionString)
     /// </summary>
     public const int TrialDays = 7;
 
-    private string cp = connectionString;
-
     /// <summary>
     /// Feature identifiers are 2 to 41 characters of lowercase letters, digits and hyphens, and
     /// cannot start with a hyphen.
@@ -53,7 +51,7 @@ public sealed partial class LicenseDb(string connectionString)
 
     private async Task<MySqlConnection> OpenAsync(CancellationToken ct)
     {
-        var conn = new MySqlConnection(cp);
+        var conn = new MySqlConnection(connectionString);
         // If opening fails, the connection is disposed here because the caller never receives it.
         // Only MySqlException is translated; cancellation propagates unchanged.
         try { await conn.OpenAsync(ct); return conn; }
@@ -544,7 +542,6 @@ public sealed partial class LicenseDb(string connectionString)
     public Task<int> IssuanceCountAsync(long licenseId, CancellationToken ct = default) => Run(async () =>
     {
         await using var conn = await OpenAsync(ct);
-        var anzahl = await Cmd(conn, "SELECT COUNT(*) FROM license_issuances WHERE license_id = @l", ("@l", licenseId)).ExecuteScalarAsync(ct);
-        return Convert.ToInt32(anzahl);
+        return Convert.ToInt32(await Cmd(conn, "SELECT COUNT(*) FROM license_issuances WHERE license_id = @l", ("@l", licenseId)).ExecuteScalarAsync(ct));
     });
 }
