@@ -3,7 +3,7 @@ using System;
 namespace Talvitix.Keygen
 {
     /// <summary>
-    /// Exception explicite du module Keygen.
+    /// Fehler des Keygen mit einer Meldung für den Benutzer.
     /// </summary>
     public sealed class KeygenException : Exception
     {
