@@ -28,26 +28,26 @@ public sealed class BmsLinkSettings
 
 public sealed class BmsLinkStore
 {
-    private static readonly JsonSerializerOptions J = new()
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
     };
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("TALVITIX.BmsLink.v1");
-    private readonly SuitePaths hq;
+    private readonly SuitePaths _paths;
 
     public BmsLinkStore(SuitePaths paths)
     {
-        hq = paths;
+        _paths = paths;
     }
 
-    private string File_ => Path.Combine(hq.Root, "bms-link.json");
+    private string File_ => Path.Combine(_paths.Root, "bms-link.json");
 
     public BmsLinkSettings Load()
     {
         try
         {
-            return File.Exists(File_) ? JsonSerializer.Deserialize<BmsLinkSettings>(File.ReadAllText(File_), J) ?? new() : new();
+            return File.Exists(File_) ? JsonSerializer.Deserialize<BmsLinkSettings>(File.ReadAllText(File_), JsonOptions) ?? new() : new();
         }
         catch (JsonException)
         {
@@ -57,8 +57,8 @@ public sealed class BmsLinkStore
 
     public void Save(BmsLinkSettings s)
     {
-        Directory.CreateDirectory(hq.Root);
-        File.WriteAllText(File_, JsonSerializer.Serialize(s, J));
+        Directory.CreateDirectory(_paths.Root);
+        File.WriteAllText(File_, JsonSerializer.Serialize(s, JsonOptions));
     }
 
     public void Clear()

@@ -139,7 +139,7 @@ public sealed class SuiteBroker : IDisposable
         return sb.Length > 0 ? sb.ToString() : null;
     }
 
-    private static readonly JsonSerializerOptions J = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     // Synchron - so bleibt der Broker ohne Pipe testbar.
     internal (string Response, bool CloseConnection) Process(string line)
@@ -210,7 +210,7 @@ public sealed class SuiteBroker : IDisposable
     {
         try
         {
-            string entry = JsonSerializer.Serialize(new { at = DateTimeOffset.Now, module, cmd, detail }, J);
+            string entry = JsonSerializer.Serialize(new { at = DateTimeOffset.Now, module, cmd, detail }, JsonOptions);
             lock (_auditLock)
                 File.AppendAllText(Path.Combine(_paths.Root, "audit.log"), entry + Environment.NewLine);
         }
@@ -233,6 +233,6 @@ public sealed class SuiteBroker : IDisposable
     private static string? Str(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var p) && p.ValueKind == JsonValueKind.String ? p.GetString() : null;
 
-    private static string Json(object o) => JsonSerializer.Serialize(o, J);
+    private static string Json(object o) => JsonSerializer.Serialize(o, JsonOptions);
     private static string Err(string m) => Json(new { ok = false, error = m });
 }

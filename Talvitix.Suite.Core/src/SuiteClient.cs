@@ -10,7 +10,7 @@ namespace Talvitix.Suite.Core;
 /// </summary>
 public sealed class SuiteClient
 {
-    private static readonly JsonSerializerOptions J = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     private readonly string _pipe;
     private readonly string _token;
@@ -41,7 +41,7 @@ public sealed class SuiteClient
         await pipe.ConnectAsync(5000, ct);
         var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
         var reader = new StreamReader(pipe, new UTF8Encoding(false));
-        await writer.WriteLineAsync(JsonSerializer.Serialize(request, J).AsMemory(), ct);
+        await writer.WriteLineAsync(JsonSerializer.Serialize(request, JsonOptions).AsMemory(), ct);
 
         // Clone keeps the root usable after the JsonDocument is disposed at the end of this
         // statement.
@@ -57,7 +57,7 @@ public sealed class SuiteClient
     /// Ressourcen, die dieses Modul verwenden darf; der Controller filtert dabei.
     /// </summary>
     public async Task<IReadOnlyList<SharedResource>> GetResourcesAsync(string? kind = null, CancellationToken ct = default) =>
-        JsonSerializer.Deserialize<List<SharedResource>>((await CallAsync(new { cmd = "workspace.list", token = _token, kind }, ct)).GetProperty("resources"), J)
+        JsonSerializer.Deserialize<List<SharedResource>>((await CallAsync(new { cmd = "workspace.list", token = _token, kind }, ct)).GetProperty("resources"), JsonOptions)
         ?? new List<SharedResource>();
 
     /// <summary>Einstellungen des Controllers fuer dieses Modul; null, wenn keine hinterlegt sind.</summary>
@@ -71,5 +71,5 @@ public sealed class SuiteClient
 
     /// <summary>Eine einzelne Ressource nach Id oder Name.</summary>
     public async Task<SharedResource?> GetResourceAsync(string idOrName, CancellationToken ct = default) =>
-        JsonSerializer.Deserialize<SharedResource>((await CallAsync(new { cmd = "workspace.get", token = _token, id = idOrName, name = idOrName }, ct)).GetProperty("resource"), J);
+        JsonSerializer.Deserialize<SharedResource>((await CallAsync(new { cmd = "workspace.get", token = _token, id = idOrName, name = idOrName }, ct)).GetProperty("resource"), JsonOptions);
 }

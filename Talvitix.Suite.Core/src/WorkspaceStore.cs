@@ -60,7 +60,7 @@ public sealed class WorkspaceStore
 
     string File_ => Path.Combine(paths.Root, "workspace.json");
 
-    static readonly JsonSerializerOptions J = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
+    static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     public IReadOnlyList<WorkspaceResource> Load()
     {
@@ -74,7 +74,7 @@ public sealed class WorkspaceStore
     // Save and Delete read without Load's fallback (an empty list for a damaged file): a damaged
     // file throws instead of being overwritten with only the one entry.
     List<WorkspaceResource> Stored() => File.Exists(File_)
-        ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), J) ?? new()
+        ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), JsonOptions) ?? new()
         : new();
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed class WorkspaceStore
         // or the complete new file.
         var tmp = File_ + ".tmp";
         // Entries are stored sorted by name, ignoring case in the current culture.
-        File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList(), J));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList(), JsonOptions));
         File.Move(tmp, File_, overwrite: true);
     }
 
