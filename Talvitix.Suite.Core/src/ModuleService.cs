@@ -200,16 +200,16 @@ public sealed class ModuleService
             throw new InstallException(version is null ? "Modul nicht im Feed." : $"Version {version} von {id} steht nicht im Feed.");
         // Stopped first so the files of the running version are not in use during the swap.
         if (IsRunning(id)) Stop(id);
-        var ok = await _installer.InstallAsync(Settings.FeedLocation!, f, ControllerVersion, progress, ct);
+        var package = await _installer.InstallAsync(Settings.FeedLocation!, f, ControllerVersion, progress, ct);
         var st = _store.LoadState();
         var inst = st.Modules.FirstOrDefault(i => i.Id == id);
         if (inst is null)
-            st.Modules.Add(new InstalledModule { Id = id, Name = ok.Name, CurrentVersion = ok.Version });
-        else if (inst.CurrentVersion != ok.Version)
+            st.Modules.Add(new InstalledModule { Id = id, Name = package.Name, CurrentVersion = package.Version });
+        else if (inst.CurrentVersion != package.Version)
         {
             inst.PreviousVersion = inst.CurrentVersion;
-            inst.CurrentVersion = ok.Version;
-            inst.Name = ok.Name;
+            inst.CurrentVersion = package.Version;
+            inst.Name = package.Name;
         }
         _store.SaveState(st);
         // Runs after saving, so only current and previous stay on disk; a locked directory is

@@ -62,4 +62,4 @@ public sealed class SignatureVerifier
     public static string KeyIdOf(byte[] spki) => Convert.ToHexString(SHA256.HashData(spki))[..16].ToLowerInvariant();
 }
 
-public sealed class WebAuthnException(string message, int hresult = 0) : Exception(message) { public int HResult2 { get; } = hresult; }
+public sealed class WebAuthnException(string message, int hresult = 0) : Exception(message) { public int NativeErrorCode { get; } = hresult; }
