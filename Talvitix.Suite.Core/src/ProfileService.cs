@@ -239,7 +239,7 @@ public sealed class ProfileService
     private Dictionary<string, JsonElement> TypedSettings(ProfileDraft d)
     {
         var result = new Dictionary<string, JsonElement>();
-        var defs = _modules.List().ToDictionary(m => m.Id, m => (IReadOnlyList<SettingDef>)(m.Settings ?? new List<SettingDef>()));
+        var defs = _modules.List().ToDictionary(m => m.Id, m => m.Settings ?? new List<SettingDef>());
         foreach (var (moduleId, values) in d.ModuleValues)
         {
             // Nicht eingepackte und nicht angebotene Module bleiben unberührt
@@ -584,8 +584,7 @@ public sealed class ProfileService
             try
             {
                 var (status, message) = await work();
-                var step = new ProfileStep(title, status, message);
-                Add(step);
+                Add(new ProfileStep(title, status, message));
             }
             catch (Exception e) when (e is ProfileException or SoftwareException or InstallException or LicenseRequiredException
                                        or FeedException or SignatureException or AccessDeniedException
