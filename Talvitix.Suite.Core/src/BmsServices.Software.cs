@@ -72,7 +72,7 @@ public sealed partial class BmsServices
                 await using var s = await OpenStoreAsync($"{SoftwarePrefix}/catalog.json", ct);
                 // The existing catalog is read up to 2 MiB (2,097,152 bytes). A JSON null starts a
                 // fresh catalog.
-                var bytes = await FeedClient.ReadLimited(s, 2 * 1024 * 1024, ct);
+                var bytes = await FeedClient.ReadLimited(s, SoftwareRules.MaxCatalogBytes, ct);
                 cat = JsonSerializer.Deserialize<SoftwareCatalog>(bytes, SoftwareRules.Json) ?? new SoftwareCatalog();
             }
             catch (BmsException e) when (e.Status == 404)

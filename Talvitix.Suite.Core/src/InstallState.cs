@@ -5,7 +5,7 @@ using System.Net.Http;
 
 namespace Talvitix.Suite.Core;
 
-/// <summary>installed.json.</summary>
+/// <summary>state.json.</summary>
 public sealed class InstallState
 {
     /// <summary>
