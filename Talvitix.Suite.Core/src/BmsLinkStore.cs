@@ -41,13 +41,13 @@ public sealed class BmsLinkStore
         _paths = paths;
     }
 
-    private string File_ => Path.Combine(_paths.Root, "bms-link.json");
+    private string LinkFile => Path.Combine(_paths.Root, "bms-link.json");
 
     public BmsLinkSettings Load()
     {
         try
         {
-            return File.Exists(File_) ? JsonSerializer.Deserialize<BmsLinkSettings>(File.ReadAllText(File_), JsonOptions) ?? new() : new();
+            return File.Exists(LinkFile) ? JsonSerializer.Deserialize<BmsLinkSettings>(File.ReadAllText(LinkFile), JsonOptions) ?? new() : new();
         }
         catch (JsonException)
         {
@@ -58,14 +58,14 @@ public sealed class BmsLinkStore
     public void Save(BmsLinkSettings s)
     {
         Directory.CreateDirectory(_paths.Root);
-        File.WriteAllText(File_, JsonSerializer.Serialize(s, JsonOptions));
+        File.WriteAllText(LinkFile, JsonSerializer.Serialize(s, JsonOptions));
     }
 
     public void Clear()
     {
-        if (File.Exists(File_))
+        if (File.Exists(LinkFile))
         {
-            File.Delete(File_);
+            File.Delete(LinkFile);
         }
     }
 

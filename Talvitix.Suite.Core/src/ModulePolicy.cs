@@ -12,7 +12,7 @@ public sealed class ModulePolicy(SuitePaths paths)
         string ProfileUid, string CustomerNo, string CustomerName,
         DateTimeOffset FetchedAt, List<ModuleAssignment> Items);
 
-    private string File_ => Path.Combine(paths.Root, "policy.json");
+    private string PolicyFile => Path.Combine(paths.Root, "policy.json");
 
     /// <summary>Schlüssel einer Eigen-App: "app:" + AppId.</summary>
     public static string AppKey(string appId) => "app:" + appId;
@@ -21,7 +21,7 @@ public sealed class ModulePolicy(SuitePaths paths)
     {
         // A corrupt file counts as absent, which makes the policy inactive and every module
         // allowed; other IO errors still throw.
-        try { return File.Exists(File_) ? JsonSerializer.Deserialize<Stored>(File.ReadAllText(File_), ProfileCodec.Json) : null; }
+        try { return File.Exists(PolicyFile) ? JsonSerializer.Deserialize<Stored>(File.ReadAllText(PolicyFile), ProfileCodec.Json) : null; }
         catch (JsonException) { return null; }
     }
 
@@ -29,9 +29,9 @@ public sealed class ModulePolicy(SuitePaths paths)
     {
         // Writing to a temp file and then moving it over keeps readers from ever seeing a
         // half-written policy.
-        string tmp = File_ + ".tmp";
+        string tmp = PolicyFile + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(s, ProfileCodec.Json));
-        File.Move(tmp, File_, overwrite: true);
+        File.Move(tmp, PolicyFile, overwrite: true);
     }
 
     /// <summary>

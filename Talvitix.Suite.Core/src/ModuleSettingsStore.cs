@@ -8,7 +8,7 @@ public sealed class ModuleSettingsStore(SuitePaths paths)
 {
     private string Dir => Path.Combine(paths.Root, "module-settings");
 
-    private string File_(string id) => Ids.IsValidModuleId(id)
+    private string SettingsFile(string id) => Ids.IsValidModuleId(id)
         ? Path.Combine(Dir, id + ".json")
         : throw new ArgumentException($"Ungültige Modul-ID: '{id}'.");
 
@@ -18,11 +18,11 @@ public sealed class ModuleSettingsStore(SuitePaths paths)
         : new List<string>();
 
     /// <summary>Das gespeicherte JSON oder null, falls keines.</summary>
-    public string? Get(string id) => File.Exists(File_(id)) ? File.ReadAllText(File_(id)) : null;
+    public string? Get(string id) => File.Exists(SettingsFile(id)) ? File.ReadAllText(SettingsFile(id)) : null;
 
     public void Save(string id, string json)
     {
-        var file = File_(id);
+        var file = SettingsFile(id);
         Directory.CreateDirectory(Dir);
         // Same temp-then-move swap as the other stores, so a crash leaves the old file intact.
         var tmp = file + ".tmp";

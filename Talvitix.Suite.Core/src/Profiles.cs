@@ -438,7 +438,7 @@ public sealed class ProfileTrust
             this.paths = paths;
         }
 
-private string FileOf { get => Path.Combine(paths.Root, "trusted-profile-issuers.json"); }
+private string IssuersFile { get => Path.Combine(paths.Root, "trusted-profile-issuers.json"); }
 
     public IReadOnlyList<string> Issuers()
     {
@@ -446,8 +446,8 @@ private string FileOf { get => Path.Combine(paths.Root, "trusted-profile-issuers
         {
             // A missing or malformed file gives an empty list. Read errors other than
             // JsonException are passed on.
-            return File.Exists(FileOf)
-                ? System.Text.Json.JsonSerializer.Deserialize<List<string>>(File.ReadAllText(FileOf)) ?? new()
+            return File.Exists(IssuersFile)
+                ? System.Text.Json.JsonSerializer.Deserialize<List<string>>(File.ReadAllText(IssuersFile)) ?? new()
                 : new();
         }
         catch (System.Text.Json.JsonException) { return new List<string>(); }
@@ -469,7 +469,7 @@ private string FileOf { get => Path.Combine(paths.Root, "trusted-profile-issuers
         // match Fingerprint's output.
         if (all.Contains(fingerprint, StringComparer.OrdinalIgnoreCase)) return;
         all.Add(fingerprint.ToLowerInvariant());
-        File.WriteAllText(FileOf, System.Text.Json.JsonSerializer.Serialize(all));
+        File.WriteAllText(IssuersFile, System.Text.Json.JsonSerializer.Serialize(all));
     }
 
     /// <summary>

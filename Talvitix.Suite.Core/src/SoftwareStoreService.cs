@@ -10,7 +10,7 @@ public sealed class SoftwareStoreService
 
     public SoftwareStoreService(SuitePaths paths, HttpClient http) { _paths = paths; _http = http; }
 
-    string File_ => Path.Combine(_paths.Root, "softwarestores.json");
+    string StoresFile => Path.Combine(_paths.Root, "softwarestores.json");
 
     /// <summary>
     /// A missing file or JSON null gives an empty list. Malformed JSON also gives an empty list;
@@ -20,8 +20,8 @@ public sealed class SoftwareStoreService
     {
         try
         {
-            return File.Exists(File_)
-                ? JsonSerializer.Deserialize<List<SoftwareStore>>(File.ReadAllText(File_), SoftwareRules.Json) ?? new()
+            return File.Exists(StoresFile)
+                ? JsonSerializer.Deserialize<List<SoftwareStore>>(File.ReadAllText(StoresFile), SoftwareRules.Json) ?? new()
                 : new();
         }
         catch (JsonException) { return new List<SoftwareStore>(); }
@@ -58,9 +58,9 @@ public sealed class SoftwareStoreService
     {
         // Writing to a temporary file and then moving it keeps a crash mid-write from leaving a
         // truncated store list.
-        var tmp = File_ + ".tmp";
+        var tmp = StoresFile + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(all, SoftwareRules.Json));
-        File.Move(tmp, File_, overwrite: true);
+        File.Move(tmp, StoresFile, overwrite: true);
     }
 
     public async Task<LoadedCatalog> LoadCatalogAsync(SoftwareStore store, CancellationToken ct = default)

@@ -58,7 +58,7 @@ public sealed class WorkspaceStore
     SuitePaths paths;
     public WorkspaceStore(SuitePaths paths) { this.paths = paths; }
 
-    string File_ => Path.Combine(paths.Root, "workspace.json");
+    string WorkspaceFile => Path.Combine(paths.Root, "workspace.json");
 
     static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
@@ -73,8 +73,8 @@ public sealed class WorkspaceStore
 
     // Save and Delete read without Load's fallback (an empty list for a damaged file): a damaged
     // file throws instead of being overwritten with only the one entry.
-    List<WorkspaceResource> Stored() => File.Exists(File_)
-        ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(File_), JsonOptions) ?? new()
+    List<WorkspaceResource> Stored() => File.Exists(WorkspaceFile)
+        ? JsonSerializer.Deserialize<List<WorkspaceResource>>(File.ReadAllText(WorkspaceFile), JsonOptions) ?? new()
         : new();
 
     /// <summary>
@@ -131,10 +131,10 @@ public sealed class WorkspaceStore
     {
         // Writes to a temporary file and moves it over the target, so readers see either the old
         // or the complete new file.
-        var tmp = File_ + ".tmp";
+        var tmp = WorkspaceFile + ".tmp";
         // Entries are stored sorted by name, ignoring case in the current culture.
         File.WriteAllText(tmp, JsonSerializer.Serialize(all.OrderBy(r => r.Name, StringComparer.CurrentCultureIgnoreCase).ToList(), JsonOptions));
-        File.Move(tmp, File_, overwrite: true);
+        File.Move(tmp, WorkspaceFile, overwrite: true);
     }
 
     /// <summary>Nur die Umgebungen, die einem Modul freigegeben (oder für alle Module freigegeben) sind.</summary>
