@@ -1,7 +1,7 @@
 namespace Controller.App;
 
 /// <summary>
-/// The search text and policy key used for designer tiles.
+/// The search text and policy key used for the tiles of the module list.
 /// </summary>
 public interface ITile
 {

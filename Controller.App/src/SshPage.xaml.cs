@@ -27,7 +27,7 @@ public partial class SshPage : Page
     private static readonly BmsLinkStore Store = new(new SuitePaths());
     private static readonly BmsServices Svc = new(Store);
 
-    /// WPFUI-Dialogen den Besitzer geben – sonst verschwinden Dialog und Anwendung (siehe CLAUDE).
+    /// WPFUI-Dialogen den Besitzer geben – sonst verschwinden Dialog und Anwendung.
     private nint Hwnd => new WindowInteropHelper(Window.GetWindow(this)!).Handle;
 
     /// <summary>
