@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Talvitix.Suite.Core;
 using Wpf.Ui.Controls;
 
 namespace Controller.App;
@@ -55,8 +56,8 @@ public partial class PasswordDialog : FluentWindow
         {
             // The length rule applies only in confirm mode, so an opening password of any
             // non-empty length is accepted.
-            if (p.Length < 12)
-            { Status.Text = $"Mindestens {12} Zeichen."; return; }
+            if (p.Length < ProfileCodec.MinPasswordLength)
+            { Status.Text = $"Mindestens {ProfileCodec.MinPasswordLength} Zeichen."; return; }
             if (p != Pw2.Password)
             { Status.Text = "Die Passwörter stimmen nicht überein."; return; }
         }

@@ -300,9 +300,9 @@ namespace Controller.App
                     password = pwd.Password;
                     // In the optional case, a null password means no encryption; any non-null
                     // password shorter than 12 characters stops the export.
-                    if (password is not null && password.Length < 12)
+                    if (password is not null && password.Length < ProfileCodec.MinPasswordLength)
                     {
-                        Warn($"Das Passwort muss mindestens {12} Zeichen lang sein.");
+                        Warn($"Das Passwort muss mindestens {ProfileCodec.MinPasswordLength} Zeichen lang sein.");
                         return;
                     }
                 }
