@@ -57,13 +57,13 @@ public partial class BlockDialog : FluentWindow
         DetectType.SelectedIndex = Math.Max(0, Array.IndexOf(Types, d.Type));
         // For display-name detection, the current app name is shown when the rule has no name of
         // its own.
-        D1.Text = d.Type == "msi" ? d.ProductCode ?? ""
+        DetectTarget.Text = d.Type == "msi" ? d.ProductCode ?? ""
                 : d.Type == "file" ? d.Path ?? ""
                 : d.Type == "registryValue" ? d.Key ?? ""
                 : d.DisplayName ?? _app.Name;
-        D2.Text = d.Value ?? "";
-        D3.Text = d.Contains ?? "";
-        D4.Text = d.VersionValue ?? "";
+        DetectValue.Text = d.Value ?? "";
+        DetectContains.Text = d.Contains ?? "";
+        DetectVersionValue.Text = d.VersionValue ?? "";
         // Run once explicitly so labels and visibility match the initial type even if setting
         // SelectedIndex above raised no change event.
         DetectType_Changed();
@@ -72,13 +72,13 @@ public partial class BlockDialog : FluentWindow
     // Eingabefelder werden je nach Erkennungsart umbenannt und ein-/ausgeblendet.
     private void DetectType_Changed(object? sender = null, SelectionChangedEventArgs? e = null)
     {
-        // SelectionChanged can fire while InitializeComponent is still running, before D1 exists,
-        // because D1 is declared after the ComboBox in the XAML; skip that call.
-        if (D1 is null || DetectType.SelectedIndex < 0) return;
+        // SelectionChanged can fire while InitializeComponent is still running, before DetectTarget exists,
+        // because DetectTarget is declared after the ComboBox in the XAML; skip that call.
+        if (DetectTarget is null || DetectType.SelectedIndex < 0) return;
         var type = Types[DetectType.SelectedIndex];
         var fourth = type == "registryValue" ? Visibility.Visible : Visibility.Collapsed;
-        D2.Visibility = D3.Visibility = D4.Visibility = fourth;
-        (D1.PlaceholderText, DetectHint.Text) = type switch
+        DetectValue.Visibility = DetectContains.Visibility = DetectVersionValue.Visibility = fourth;
+        (DetectTarget.PlaceholderText, DetectHint.Text) = type switch
         {
             "msi" => ("Produktcode, z. B. {12345678-ABCD-…}",
                 "Der Produktcode steht in der MSI-Datei; der Controller liest ihn beim Einlesen aus."),
@@ -89,11 +89,11 @@ public partial class BlockDialog : FluentWindow
             _ => ("Anzeigename in „Apps & Features“",
                 "Der Controller sucht diesen Namen in der Windows-Programmliste (auch als Teilname)."),
         };
-        // These placeholders are the same for every type, because D2 to D4 are visible only for
+        // These placeholders are the same for every type, because the three value boxes are visible only for
         // registryValue.
-        D2.PlaceholderText = "Name des Registry-Werts";
-        D3.PlaceholderText = "Muss enthalten (optional)";
-        D4.PlaceholderText = "Wert mit der Version (optional)";
+        DetectValue.PlaceholderText = "Name des Registry-Werts";
+        DetectContains.PlaceholderText = "Muss enthalten (optional)";
+        DetectVersionValue.PlaceholderText = "Wert mit der Version (optional)";
     }
 
     /// <summary>
@@ -123,26 +123,26 @@ public partial class BlockDialog : FluentWindow
         {
             case "msi":
                 // Der Produktcode muss wie eine GUID aussehen.
-                if (!Regex.IsMatch(D1.Text.Trim(), @"^\{[0-9A-Fa-f-]{36}\}$"))
+                if (!Regex.IsMatch(DetectTarget.Text.Trim(), @"^\{[0-9A-Fa-f-]{36}\}$"))
                 { Status.Text = "Der MSI-Produktcode muss wie {GUID} aussehen."; return; }
-                rule.ProductCode = D1.Text.Trim();
+                rule.ProductCode = DetectTarget.Text.Trim();
                 break;
             case "file":
-                if (string.IsNullOrWhiteSpace(D1.Text)) { Status.Text = "Bitte den Dateipfad eintragen."; return; }
-                rule.Path = D1.Text.Trim();
+                if (string.IsNullOrWhiteSpace(DetectTarget.Text)) { Status.Text = "Bitte den Dateipfad eintragen."; return; }
+                rule.Path = DetectTarget.Text.Trim();
                 break;
             case "registryValue":
-                if (string.IsNullOrWhiteSpace(D1.Text) || string.IsNullOrWhiteSpace(D2.Text))
+                if (string.IsNullOrWhiteSpace(DetectTarget.Text) || string.IsNullOrWhiteSpace(DetectValue.Text))
                 { Status.Text = "Bitte Registry-Schlüssel und Wertnamen eintragen."; return; }
-                rule.Key = D1.Text.Trim();
-                rule.Value = D2.Text.Trim();
-                rule.Contains = string.IsNullOrWhiteSpace(D3.Text) ? null : D3.Text.Trim();
-                rule.VersionValue = string.IsNullOrWhiteSpace(D4.Text) ? null : D4.Text.Trim();
+                rule.Key = DetectTarget.Text.Trim();
+                rule.Value = DetectValue.Text.Trim();
+                rule.Contains = string.IsNullOrWhiteSpace(DetectContains.Text) ? null : DetectContains.Text.Trim();
+                rule.VersionValue = string.IsNullOrWhiteSpace(DetectVersionValue.Text) ? null : DetectVersionValue.Text.Trim();
                 break;
             default:
                 // An empty display name falls back to the trimmed name being saved, not the name
                 // the dialog opened with.
-                rule.DisplayName = string.IsNullOrWhiteSpace(D1.Text) ? NameBox.Text.Trim() : D1.Text.Trim();
+                rule.DisplayName = string.IsNullOrWhiteSpace(DetectTarget.Text) ? NameBox.Text.Trim() : DetectTarget.Text.Trim();
                 break;
         }
 
