@@ -30,7 +30,7 @@ public partial class AssignmentsWindow : FluentWindow
             var companies = await _server.CompaniesAsync();
             CompanyBox.ItemsSource = companies.Select(c => new CompanyItem(c)).ToList();
             // Falls back to the first customer when no preselection is given or it does not match.
-            CompanyBox.SelectedItem = CompanyBox.ItemsSource.Cast<CompanyItem>().FirstOrDefault(c => c.C.CustomerNo == customerNo)
+            CompanyBox.SelectedItem = CompanyBox.ItemsSource.Cast<CompanyItem>().FirstOrDefault(c => c.Company.CustomerNo == customerNo)
                                       ?? CompanyBox.ItemsSource.Cast<CompanyItem>().FirstOrDefault();
         }
         catch (Exception ex) when (ex is InvalidOperationException or TimeoutException or System.Data.Common.DbException or Talvitix.Bms.BmsException)
@@ -46,7 +46,7 @@ public partial class AssignmentsWindow : FluentWindow
         {
             // A reload keeps the selected profile; otherwise the first one is selected.
             var keep = (ProfileBox.SelectedItem as AssignmentSet)?.ProfileUid;
-            _sets = await _server.GetByCustomerAsync(c.C.CustomerNo);
+            _sets = await _server.GetByCustomerAsync(c.Company.CustomerNo);
             ProfileBox.ItemsSource = _sets.ToList();
             ProfileBox.SelectedIndex = _sets.Count > 0 ? Math.Max(0, _sets.ToList().FindIndex(s => s.ProfileUid == keep)) : -1;
 
@@ -55,8 +55,8 @@ public partial class AssignmentsWindow : FluentWindow
             var all = _sets.SelectMany(s => s.Items).GroupBy(i => i.Key)
                 .Select(g => (Key: g.Key, Required: g.Any(i => i.Mode == "required"))).ToList();
             Summary.Text = _sets.Count == 0
-                ? $"Für {c.C.Name} ({c.C.CustomerNo}) gibt es noch keine Profile mit Zuordnung."
-                : $"{c.C.Name} ({c.C.CustomerNo}): {_sets.Count} Profil(e). Zugeordnet insgesamt: "
+                ? $"Für {c.Company.Name} ({c.Company.CustomerNo}) gibt es noch keine Profile mit Zuordnung."
+                : $"{c.Company.Name} ({c.Company.CustomerNo}): {_sets.Count} Profil(e). Zugeordnet insgesamt: "
                   + string.Join(", ", all.OrderBy(u => u.Key).Select(u => Title(u.Key) + " (" + (u.Required ? "Pflicht" : "optional") + ")"));
 
             // With profiles present, setting SelectedIndex above raises Profile_Changed, which
@@ -138,8 +138,8 @@ public partial class AssignmentsWindow : FluentWindow
 
     private void Close_Click(object s, RoutedEventArgs e) => Close();
     private sealed record Row(string Key, string Title, ComboBox Mode);
-    private sealed record CompanyItem(ServerCompany C)
+    private sealed record CompanyItem(ServerCompany Company)
     {
-        public string Display => C.Name + "  ·  " + C.CustomerNo;
+        public string Display => Company.Name + "  ·  " + Company.CustomerNo;
     }
 }
