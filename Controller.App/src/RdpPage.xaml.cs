@@ -78,7 +78,7 @@ public partial class RdpPage : Page
         AdminSection.Visibility = adminVisible ? Visibility.Visible : Visibility.Collapsed;
         AdminList.ItemsSource = _all.Where(c => Match(c.Connection.Name, c.Connection.Host)).Select(c => new
         {
-            C = c, c.Connection.Name,
+            AdminConnection = c, c.Connection.Name,
             Sub = $"{c.Connection.Username}@{c.Connection.Host}:{c.Connection.Port} · "
                 + $"Profile: {(c.Assignment.Profiles.Count == 0 ? "–" : string.Join(", ", c.Assignment.Profiles))} · "
                 + $"Gruppen: {(c.Assignment.Groups.Count == 0 ? "–" : string.Join(", ", c.Assignment.Groups))}"

@@ -104,7 +104,7 @@ public partial class SshPage : Page
         var showAdmin = App.Vm.IsAdmin && Store.Load().IsPaired;
         AdminSection.Visibility = showAdmin ? Visibility.Visible : Visibility.Collapsed;
         AdminList.ItemsSource = _all.Where(c => Matches(c.Connection.Name, c.Connection.Host))
-            .Select(c => new { A = c, Title = c.Connection.Name,
+            .Select(c => new { AdminConnection = c, Title = c.Connection.Name,
                 Line = $"{c.Connection.Username}@{c.Connection.Host}:{c.Connection.Port} · " +
                        $"Profile: {(c.Assignment.Profiles.Count == 0 ? "–" : string.Join(", ", c.Assignment.Profiles))} · " +
                        $"Gruppen: {(c.Assignment.Groups.Count == 0 ? "–" : string.Join(", ", c.Assignment.Groups))}" +
