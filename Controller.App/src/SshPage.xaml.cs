@@ -69,10 +69,10 @@ public partial class SshPage : Page
 
         try
         {
-            var rdp = await Svc.MyConnectionsAsync();
+            var connections = await Svc.MyConnectionsAsync();
             // The server list covers every protocol; this page keeps only entries whose protocol
             // is exactly "ssh".
-            _mine = [.. rdp.Where(x => x.Protocol == "ssh")];
+            _mine = [.. connections.Where(x => x.Protocol == "ssh")];
             // Non-admins never trigger the admin request, so the admin list stays empty for them.
             _all = admin ? [.. (await Svc.AdminConnectionsAsync()).Where(x => x.Connection.Protocol == "ssh")] : [];
         }
@@ -143,8 +143,7 @@ public partial class SshPage : Page
     private async void Connect_Click(object sender, RoutedEventArgs e)
     {
         // The connection travels in the button's Tag; any other sender is ignored.
-        if (sender is not Button { Tag: MyConnection c }) return;
-        var btn = (Button)sender;
+        if (sender is not Button { Tag: MyConnection c } btn) return;
         // Disabled during the request so a second click cannot start a second session for the same
         // entry.
         btn.IsEnabled = false;
@@ -152,10 +151,10 @@ public partial class SshPage : Page
         try
         {
             // Hwnd gives the passkey prompt its owner window.
-            var html = await Svc.StartSessionAsync(c.Id, Hwnd);
+            var url = await Svc.StartSessionAsync(c.Id, Hwnd);
             Say("");
-            // The viewer gets the stored fingerprint as well as the HTML returned for the session.
-            new RdpWindow(Window.GetWindow(this), html, Store.Load().Fingerprint, c.Name).Show();
+            // The viewer gets the stored fingerprint as well as the address returned for the session.
+            new RdpWindow(Window.GetWindow(this), url, Store.Load().Fingerprint, c.Name).Show();
         }
         catch (BmsException ex) { Say(ex.Message, true); }
         catch (WebAuthnException ex) { Say(ex.Message, true); }
