@@ -28,27 +28,27 @@ public static class ConnectionDialogs
         var p = new StackPanel { Margin = new Thickness(24, 4, 24, 16) };
         // Each helper appends to the panel as it is called, so the call order below is the order
         // on screen.
-        TextBox pq(string label, string? v, string? hint = null)
+        TextBox AddTextBox(string label, string? v, string? hint = null)
         {
             p.Children.Add(BmsUi.Label(label));
             var t = new TextBox { Text = v ?? "", ToolTip = hint };
             p.Children.Add(t);
             return t;
         }
-        CheckBox pr(string t, bool v)
+        CheckBox AddCheckBox(string t, bool v)
         {
             var b = new CheckBox { Content = t, IsChecked = v, Margin = new Thickness(0, 4, 0, 0) };
             p.Children.Add(b);
             return b;
         }
-        var name = pq("Name", c?.Name, "z. B. Buchhaltungs-Server");
-        var host = pq("Rechner (Name oder Adresse)", c?.Host);
+        var name = AddTextBox("Name", c?.Name, "z. B. Buchhaltungs-Server");
+        var host = AddTextBox("Rechner (Name oder Adresse)", c?.Host);
         // With no stored port, the default is 22 for SSH and 3389 for RDP.
-        var port = pq("Port", (c?.Port ?? (ssh ? 22 : 3389)).ToString());
+        var port = AddTextBox("Port", (c?.Port ?? (ssh ? 22 : 3389)).ToString());
         // For SSH the domain box is never added to the panel, so it stays empty and the domain is
         // saved as null.
-        var domain = ssh ? new TextBox() : pq("Domäne (optional)", c?.Domain);
-        var user = pq("Benutzername des Zielkontos", c?.Username);
+        var domain = ssh ? new TextBox() : AddTextBox("Domäne (optional)", c?.Domain);
+        var user = AddTextBox("Benutzername des Zielkontos", c?.Username);
         p.Children.Add(BmsUi.Label(c == null
             ? (ssh ? "Passwort (oder privaten Schlüssel unten eintragen)" : "Passwort")
             : "Passwort (leer lassen = unverändert)"));
@@ -84,12 +84,12 @@ public static class ConnectionDialogs
         // For SSH the hidden box is always checked, so IgnoreCert is saved as true.
         var ign = ssh
             ? new CheckBox { IsChecked = true }
-            : pr("Zertifikat des Zielrechners nicht prüfen (üblich bei selbstsignierten RDP-Zertifikaten)",
+            : AddCheckBox("Zertifikat des Zielrechners nicht prüfen (üblich bei selbstsignierten RDP-Zertifikaten)",
                  c?.IgnoreCert ?? true);
-        var rec = pr("Sitzung aufzeichnen", c?.Record ?? false);
-        var dc  = pr("Kopieren aus der Sitzung sperren", c?.DisableCopy ?? false);
-        var dp  = pr("Einfügen in die Sitzung sperren", c?.DisablePaste ?? false);
-        var drv = pr(ssh ? "Dateiübertragung (SFTP) erlauben"
+        var rec = AddCheckBox("Sitzung aufzeichnen", c?.Record ?? false);
+        var dc  = AddCheckBox("Kopieren aus der Sitzung sperren", c?.DisableCopy ?? false);
+        var dp  = AddCheckBox("Einfügen in die Sitzung sperren", c?.DisablePaste ?? false);
+        var drv = AddCheckBox(ssh ? "Dateiübertragung (SFTP) erlauben"
                          : "Laufwerk für Dateiübertragung bereitstellen",
                      c?.EnableDrive ?? false);
 
