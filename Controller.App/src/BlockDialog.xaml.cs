@@ -32,8 +32,7 @@ public partial class BlockDialog : FluentWindow
         _app = JsonSerializer.Deserialize<SoftwareApp>(
             JsonSerializer.Serialize(m.App, SoftwareRules.Json), SoftwareRules.Json)!;
 
-        var title = $"Baustein: {_app.Name}";
-        Bar.Title = Title = title;
+        Bar.Title = Title = $"Baustein: {_app.Name}";
         InfoFile.Text = $"Datei: {_app.File}   ·   {_app.InstallerType ?? _app.Kind}   ·   Quelle: {m.Store.Name}";
         InfoHash.Text = $"SHA-256: {_app.Sha256}";
 

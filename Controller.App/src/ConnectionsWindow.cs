@@ -99,10 +99,9 @@ public sealed class ConnectionsWindow : Wpf.Ui.Controls.FluentWindow
             _items = await _bms.AdminConnectionsAsync();
             _list.ItemsSource = _items.Select(i =>
             {
-                var t = i.Connection.Name;
                 return new
                 {
-                    Title = t,
+                    Title = i.Connection.Name,
                     Detail = $"{i.Connection.Username}@{i.Connection.Host}:{i.Connection.Port} · Profile: {(i.Assignment.Profiles.Count == 0 ? "–" : string.Join(", ", i.Assignment.Profiles))} · Gruppen: {(i.Assignment.Groups.Count == 0 ? "–" : string.Join(", ", i.Assignment.Groups))}{(i.Connection.Record ? " · Aufzeichnung" : "")}",
                 };
             }).ToList();

@@ -302,8 +302,7 @@ public ObservableCollection<object> Modules { get; } = new();
             await Software.Installer.RunAsync(plan, allowUnsigned: true);
             // State is read before LoadCustomAsync. The "not detected" message is set after it so
             // the message cannot be replaced by load errors.
-            var check = Software.Recheck(vm.Source.App);
-            var state = check.state;
+            var state = Software.Recheck(vm.Source.App).state;
             await LoadCustomAsync();
             if (state == SoftwareState.NotInstalled)
             {

@@ -360,8 +360,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
                 IsExpanded = saved?.Count > 0,
             },
         };
-        var details = BuildRows(m.Settings ?? new List<SettingDef>(), saved, block.Rows);
-        block.Settings.Content = details;
+        block.Settings.Content = BuildRows(m.Settings ?? new List<SettingDef>(), saved, block.Rows);
         // Einstellungen nur zeigen, wenn das Modul aufgenommen ist und
         // überhaupt Einstellungen hat.
         {
