@@ -1,9 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Threading.Channels;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Talvitix.Suite.Core;
-
 namespace Controller.App;
 
 /// <summary>Was die Designerfläche zu tun hat.</summary>
