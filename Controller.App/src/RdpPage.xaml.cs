@@ -14,7 +14,7 @@ public partial class RdpPage : Page
     /// <summary>
     /// Both are static, so every instance of the page shares one store and one service.
     /// </summary>
-    private static readonly BmsLinkStore Store = new(new SuitePaths(null, null, null));
+    private static readonly BmsLinkStore Store = new(new SuitePaths());
     private static readonly BmsServices Svc = new(Store);
 
     public RdpPage()
