@@ -32,7 +32,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
 
     private readonly ProfileService _profiles;
     private readonly List<ModuleChoice> _stores;
-    private readonly List<ModuleChoice> _res;
+    private readonly List<ModuleChoice> _resources;
     private readonly List<AppRow> _appRows;
     private readonly List<ModuleBlock> _blocks;
     private readonly FrameworkElement[]? _pages;
@@ -54,11 +54,11 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         // Same order as the Menu entries and the page indexes used by Fail.
         _pages = new FrameworkElement[] { PageProfile, PageUser, PageModules, PageLicense };
         _stores = stores.Select(s => new ModuleChoice { Id = s.Id, Title = s.Name, Selected = _d.StoreIds.Contains(s.Id) }).ToList();
-        _res = resources.Select(r => new ModuleChoice { Id = r.Id, Title = r.Name, Selected = _d.ResourceIds.Contains(r.Id) }).ToList();
+        _resources = resources.Select(r => new ModuleChoice { Id = r.Id, Title = r.Name, Selected = _d.ResourceIds.Contains(r.Id) }).ToList();
         _appRows = new();
         _blocks = new();
         StoreList.ItemsSource = _stores;
-        ResList.ItemsSource = _res;
+        ResList.ItemsSource = _resources;
 
         // Formular füllen: die Umkehrung von Collect, mit denselben Indexzuordnungen.
         NameBox.Text = _d.Name;
@@ -156,15 +156,15 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
             row.Mode.SelectedIndex = tpl.CustomApps.Any(a => a.StoreId == row.StoreId && a.AppId == row.AppId)
                 ? 2
                 : tpl.OptionalApps.Any(a => a.StoreId == row.StoreId && a.AppId == row.AppId) ? 1 : 0;
-        foreach (var r in _res) r.Selected = tpl.ResourceIds.Contains(r.Id);
+        foreach (var r in _resources) r.Selected = tpl.ResourceIds.Contains(r.Id);
 
         // Module übernehmen.
         _d.ModuleIds = tpl.ModuleIds.ToList();
         _d.OptionalModuleIds = tpl.OptionalModuleIds.ToList();
-        foreach (var block in _appRows)
+        foreach (var app in _appRows)
         {
-            tpl.AppValues.TryGetValue(block.AppId, out var savedApp);
-            foreach (var row in block.Rows)
+            tpl.AppValues.TryGetValue(app.AppId, out var savedApp);
+            foreach (var row in app.Rows)
             {
                 bool on = savedApp?.ContainsKey(row.Def.Key) ?? false;
                 row.Enabled.IsChecked = on;
@@ -174,11 +174,11 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
                 {
                     // Boolean settings accept "true", "True" and "1"; any other text shows as
                     // unchecked.
-                    case CheckBox cb2: cb2.IsChecked = value is "true" or "1" or "True"; break;
+                    case CheckBox check: check.IsChecked = value is "true" or "1" or "True"; break;
                     // An unknown stored value falls back to the first option instead of leaving
                     // the box empty.
-                    case ComboBox cb3: cb3.SelectedItem = row.Def.Options.FirstOrDefault(o => o.Value == value) ?? row.Def.Options.FirstOrDefault(); break;
-                    case TextBox tb2: tb2.Text = value; break;
+                    case ComboBox combo: combo.SelectedItem = row.Def.Options.FirstOrDefault(o => o.Value == value) ?? row.Def.Options.FirstOrDefault(); break;
+                    case TextBox box: box.Text = value; break;
                 }
             }
         }
@@ -599,7 +599,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         _d.AppValues = appValues;
         _d.OptionalApps = _appRows.Where(r => r.Mode.SelectedIndex == 1)
             .Select(r => new ProfileCustomApp { StoreId = r.StoreId, AppId = r.AppId, Name = r.Title }).ToList();
-        _d.ResourceIds = _res.Where(c => c.Selected).Select(c => c.Id).ToList();
+        _d.ResourceIds = _resources.Where(c => c.Selected).Select(c => c.Id).ToList();
 
         _d.User = new ProfileUser
         {
