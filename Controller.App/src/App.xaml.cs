@@ -164,10 +164,10 @@ public partial class App : System.Windows.Application
         }
 
         // Erstbetrieb: einmalig (Datei-Flag).
-        var paths0 = new SuitePaths();
-        var setupFlag = Path.Combine(paths0.Root, "setup.done");
-        if (!File.Exists(paths0.SettingsFile)
-            && !File.Exists(Path.Combine(paths0.Root, "applied-profile.json"))
+        var paths = new SuitePaths();
+        var setupFlag = Path.Combine(paths.Root, "setup.done");
+        if (!File.Exists(paths.SettingsFile)
+            && !File.Exists(Path.Combine(paths.Root, "applied-profile.json"))
             && !File.Exists(setupFlag)
             && !args.Contains("--skip-setup"))
         {
