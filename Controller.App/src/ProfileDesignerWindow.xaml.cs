@@ -364,7 +364,7 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         // Einstellungen nur zeigen, wenn das Modul aufgenommen ist und
         // überhaupt Einstellungen hat.
         {
-            void Prep()
+            void UpdateSettingsVisibility()
             {
                 // The expander stays hidden for "not offered" modules and for modules without
                 // settings.
@@ -373,13 +373,13 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
             }
             block.Mode.SelectionChanged += (_, _) =>
             {
-                Prep();
+                UpdateSettingsVisibility();
                 // Switching a module on opens its settings straight away; switching it off only
                 // hides them and keeps the expanded state.
                 if (block.Mode.SelectedIndex > 0 && block.Rows.Count > 0)
                     block.Settings.IsExpanded = true;
             };
-            Prep();
+            UpdateSettingsVisibility();
         }
         _blocks.Add(block);
 
@@ -423,14 +423,14 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
             Content = BuildRows(a.Settings, saved, rows),
         }, rows);
         // Wie bei den Modulen: Einstellungen nur bei aufgenommener App mit Einstellungen.
-        void Prep() => row.Settings.Visibility = row.Mode.SelectedIndex > 0 && rows.Count > 0
+        void UpdateSettingsVisibility() => row.Settings.Visibility = row.Mode.SelectedIndex > 0 && rows.Count > 0
             ? Visibility.Visible : Visibility.Collapsed;
         row.Mode.SelectionChanged += (_, _) =>
         {
-            Prep();
+            UpdateSettingsVisibility();
             if (row.Mode.SelectedIndex > 0 && rows.Count > 0) row.Settings.IsExpanded = true;
         };
-        Prep();
+        UpdateSettingsVisibility();
         _appRows.Add(row);
 
         var headerRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
