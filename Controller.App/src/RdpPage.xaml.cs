@@ -14,7 +14,7 @@ public partial class RdpPage : Page
     /// <summary>
     /// Both are static, so every instance of the page shares one store and one service.
     /// </summary>
-    private static readonly BmsLinkStore Store = new(new SuitePaths(null, null, null));
+    private static readonly BmsLinkStore Store = new(new SuitePaths());
     private static readonly BmsServices Svc = new(Store);
 
     public RdpPage()
@@ -78,7 +78,7 @@ public partial class RdpPage : Page
         AdminSection.Visibility = adminVisible ? Visibility.Visible : Visibility.Collapsed;
         AdminList.ItemsSource = _all.Where(c => Match(c.Connection.Name, c.Connection.Host)).Select(c => new
         {
-            C = c, c.Connection.Name,
+            AdminConnection = c, c.Connection.Name,
             Sub = $"{c.Connection.Username}@{c.Connection.Host}:{c.Connection.Port} · "
                 + $"Profile: {(c.Assignment.Profiles.Count == 0 ? "–" : string.Join(", ", c.Assignment.Profiles))} · "
                 + $"Gruppen: {(c.Assignment.Groups.Count == 0 ? "–" : string.Join(", ", c.Assignment.Groups))}"
