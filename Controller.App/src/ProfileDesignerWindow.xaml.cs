@@ -31,8 +31,8 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
     private readonly bool _templateMode;
 
     private readonly ProfileService _profiles;
-    private readonly List<Choice> _stores;
-    private readonly List<Choice> _resources;
+    private readonly List<ModuleChoice> _stores;
+    private readonly List<ModuleChoice> _resources;
     private readonly List<AppRow> _appRows;
     private readonly List<ModuleBlock> _blocks;
     private readonly FrameworkElement[]? _pages;
@@ -53,8 +53,8 @@ public partial class ProfileDesignerWindow : Wpf.Ui.Controls.FluentWindow
         _templateMode = draft.IsTemplate;
         // Same order as the Menu entries and the page indexes used by Fail.
         _pages = new FrameworkElement[] { PageProfile, PageUser, PageModules, PageLicense };
-        _stores = stores.Select(s => new Choice { Id = s.Id, Title = s.Name, Selected = _d.StoreIds.Contains(s.Id) }).ToList();
-        _resources = resources.Select(r => new Choice { Id = r.Id, Title = r.Name, Selected = _d.ResourceIds.Contains(r.Id) }).ToList();
+        _stores = stores.Select(s => new ModuleChoice { Id = s.Id, Title = s.Name, Selected = _d.StoreIds.Contains(s.Id) }).ToList();
+        _resources = resources.Select(r => new ModuleChoice { Id = r.Id, Title = r.Name, Selected = _d.ResourceIds.Contains(r.Id) }).ToList();
         _appRows = new();
         _blocks = new();
         StoreList.ItemsSource = _stores;

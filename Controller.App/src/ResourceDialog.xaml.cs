@@ -13,7 +13,7 @@ public partial class ResourceDialog
 {
     private readonly WorkspaceResource _res;
     private readonly bool _isNew;
-    private readonly List<Choice> _choices;
+    private readonly List<ModuleChoice> _choices;
     private ResourceType _type = ResourceCatalog.Types[0];
 
     /// <summary>Die bearbeitete Arbeitsumgebung.</summary>
@@ -42,7 +42,7 @@ public partial class ResourceDialog
 
         // "*" in the module list stands for all modules, so every offered module starts checked.
         var selected = _res.Modules;
-        _choices = modules.Select(m => new Choice
+        _choices = modules.Select(m => new ModuleChoice
         {
             Id = m.Id,
             Title = m.Title,
@@ -51,7 +51,7 @@ public partial class ResourceDialog
 
         // Eine nicht mehr vorhandene Auswahl bleibt sichtbar dokumentiert.
         foreach (var id in selected.Where(id => id != "*" && _choices.All(c => c.Id != id)))
-            _choices.Add(new Choice { Id = id, Title = id, Selected = true });
+            _choices.Add(new ModuleChoice { Id = id, Title = id, Selected = true });
         ModuleList.ItemsSource = _choices;
 
         if (!_isNew)

@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace Controller.App;
 
 /// <summary>Ein wählbarer Bestandteil.</summary>
-public sealed partial class Choice : ObservableObject
+public sealed partial class ModuleChoice : ObservableObject
 {
     public string Id { get; init; } = "";
     public string Title { get; init; } = "";
