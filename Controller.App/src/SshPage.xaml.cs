@@ -10,10 +10,10 @@ using static Talvitix.Suite.Core.BmsServices;
 namespace Controller.App;
 
 /// <summary>
-/// Verbindungen des Benutzers und – bei Admin-Rin – die Verwaltung aller Verbindungen.
+/// Verbindungen des Benutzers und – bei Admin-Rechten – die Verwaltung aller Verbindungen.
 ///
 /// Die Liste wird unter dem eigenen Token geladen; der Server liefert ausschließlich, was
-/// verbunden werden darf (siehe bmslink.md §7.1/§8.2). Verbunden wird über BMS:
+/// verbunden werden darf. Verbunden wird über BMS:
 /// der Controller fordert ein Ticket beim Server an, holt sich Passkey-Freigabe und öffnet den
 /// eingebetteten Terminal-Viewer. Gespeicherte Zugangsdaten erhält der Controller nie – er spielt
 /// sie nicht einmal ein, wenn er eine Verbindung öffnet.
