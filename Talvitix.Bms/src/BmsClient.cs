@@ -136,8 +136,8 @@ public sealed class BmsClient : IDisposable
         // loop, or the server sees a size or hash mismatch.
         var size = new FileInfo(localFile).Length;
         string sha;
-        await using (var fs0 = File.OpenRead(localFile))
-            sha = Convert.ToHexString(await SHA256.HashDataAsync(fs0, ct)).ToLowerInvariant();
+        await using (var hashStream = File.OpenRead(localFile))
+            sha = Convert.ToHexString(await SHA256.HashDataAsync(hashStream, ct)).ToLowerInvariant();
         var start = await RequestAsync<UploadStarted>(HttpMethod.Post, "api/v1/admin/store/uploads", new UploadStart(storePath, size, sha), ct)
                     ?? throw new BmsException("Ungültige Antwort des Servers.");
         await using var fs = File.OpenRead(localFile);
